@@ -1,0 +1,13 @@
+namespace Utility
+{
+    public class ProcessInfo
+    {
+        public uint ParentProcessId = new uint { };
+    	public string Name = "" ;
+    	public string ppid = "-1" ;
+    	public string CommandLine = "" ;
+    	public string ExecutablePath =  "" ;
+
+
+    }
+}

@@ -1,0 +1,61 @@
+namespace Utility
+{
+    public enum AllCommand
+    {
+        NO_CMD = 0,
+        RUN = 1,
+        STOP = 2,
+        RESTART_WATCHDOG = 3,
+        UPGRADE = 4,
+        UNINSTALL = 5,
+        RUN_ANYWAY = 6,
+        SCAN_CONNECTION = 7,
+        STOP_SENDING_LOG = 8,
+        STOP_SENDING_DATA = 9,
+        SET_WATCHDOG_STATUS_SEND_INTERVAL = 10,
+        GET_LOG = 11,
+        GET_HOST_INFO = 12,
+        GET_HOST_INFO_BACKUP = 13,
+        GET_MSI_LOG = 14,
+
+        GET_LINUX_LOG = 15,
+        
+        INSTALL_CLOUDENDURE_AGENT = 16,
+        UNINSTALL_CLOUDENDURE_AGENT = 17,
+        RUN_CLOUDENDURE_AGENT = 18,
+        STOP_CLOUDENDURE_AGENT = 19,
+        GET_CLOUDENDURE_AGENT_LOG = 20,
+
+        INSTALL_ASR_CONFIGURATION_SERVER = 21,
+        INSTALL_ASR_AGENT = 22,
+        UNINSTALL_ASR_CONFIGURATION_SERVER = 23,
+        UNINSTALL_ASR_AGENT = 24,
+        GET_ASR_CONFIGURATION_SERVER_PASSPHRASE = 25,
+        RUN_ASR_CMD_cdpcli = 26,
+
+        INSTALL_DMA = 27,
+        UNINSTALL_DMA = 28,
+        RUN_DMA_ASSESSMENT = 29,
+
+        TRACE_SOCKET = 30,
+        TRACE_PROCESS = 31,
+        GENERATE_NEW_UUID = 32,
+
+        REGISTER = 33,
+
+        COLLECT_MEMORY_DATA_ONLY = 34,
+        COLLECT_APP_DATA_ONLY = 35,
+        COLLECT_MEMORY_AND_APP_DATA_ONLY = 36,
+        COLLECT_NO_DATA = 37,
+        COLLECT_DEFAULT_DATA = 38,
+
+        DO_NOT_COLLECT_APP_DATA = 39,
+
+        RECOVER_HOST_INFO = 40,
+
+        SWITCH_PRODUCT = 41,
+
+        INSTALL_RIVERMEADOW_AGENT = 42,
+        UNINSTALL_RIVERMEADOW_AGENT = 43,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Utility
+{
+    public enum AllStatus
+    {
+        RUN,
+        STOP,
+        NOT_INSTALLED
+    }
+}

@@ -1,0 +1,9 @@
+namespace Utility
+{
+    public enum ConnectionCheckType
+    {
+        NewHostConnection,
+        CredentialChange,
+        RetryCredentials
+    }
+}

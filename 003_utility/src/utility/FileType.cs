@@ -1,0 +1,11 @@
+namespace Utility
+{
+    public enum FileType
+    {
+        WindowsData,
+        WindowsLog,
+        WindowsCloudEndureLog,
+        LinuxData,
+        Unknown
+    }
+}

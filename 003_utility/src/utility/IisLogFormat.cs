@@ -1,0 +1,9 @@
+namespace Utility
+{
+    public enum IisLogFormat
+    {
+        w3c,
+        iis,
+        ncsa
+    }
+}

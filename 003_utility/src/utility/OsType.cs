@@ -1,0 +1,9 @@
+namespace Utility
+{
+    public enum OsType
+    {
+        Windows,
+        Linux,
+        NetApp,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Utility
+{
+    public enum ProcessEventType
+    {
+        allProcesses = 20
+    }
+}

@@ -1,0 +1,10 @@
+namespace Utility
+{
+    public enum ProductType
+    {
+        ASSESS,
+        AWS_MANAGE,
+        AZURE_MANAGE,
+        GCP_MANAGE
+    }
+}

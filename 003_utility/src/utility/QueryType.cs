@@ -1,0 +1,8 @@
+namespace Utility
+{
+    public enum QueryType
+    {
+        hypervStorageReadWriteCount,
+        Win32_Service
+    }
+}

@@ -1,0 +1,8 @@
+namespace Utility
+{
+    public enum Status
+    {
+        Ok,
+        Error,
+    }
+}

@@ -1,0 +1,10 @@
+namespace Utility
+{
+    public enum SystemInfoElement
+    {
+        systemManufacturer,
+        systemModel,
+        processorCaption,
+        processor
+    }
+}

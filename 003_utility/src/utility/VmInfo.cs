@@ -1,0 +1,9 @@
+namespace Utility
+{
+    public class VmInfo
+    {
+        public string elementName = "";
+        public string biosGuid = "";
+        public string osName = "";
+    }
+}
