@@ -788,14 +788,14 @@ namespace SyveVel
                 }
 
                 if (!systemInfo.TryGetValue("system_manufacturer", out tempValue) || tempValue == "null" || tempValue == "")
-                    systemInfo["system_manufacturer"] = RegistryHelper.GetSystemInfo(SystemInfoElement.system_manufacturer);
+                    systemInfo["system_manufacturer"] = RegistryHelper.GetSystemInfo(SystemInfoElement.systemManufacturer);
 
                 CTR.ReduceCpuTime();
                 if (!systemInfo.TryGetValue("system_model", out tempValue) || tempValue == "null" || tempValue == "")
-                    systemInfo["system_model"] = RegistryHelper.GetSystemInfo(SystemInfoElement.system_model);
+                    systemInfo["system_model"] = RegistryHelper.GetSystemInfo(SystemInfoElement.systemModel);
 
                 if (!systemInfo.TryGetValue("processor_caption", out tempValue) || tempValue == "null" || tempValue == "")
-                    systemInfo["processor_caption"] = RegistryHelper.GetSystemInfo(SystemInfoElement.processor_caption);
+                    systemInfo["processor_caption"] = RegistryHelper.GetSystemInfo(SystemInfoElement.processorCaption);
 
                 CTR.ReduceCpuTime();
                 if (!systemInfo.TryGetValue("system_name", out tempValue) || tempValue == "null" || tempValue == "")

@@ -5,6 +5,8 @@ namespace Utility
         ASSESS,
         AWS_MANAGE,
         AZURE_MANAGE,
-        GCP_MANAGE
+        GCP_MANAGE,
+        BACKUP,
+        JALDAZA_MANAGE
     }
 }

@@ -3,6 +3,9 @@ namespace Utility
     public enum ReadLineAsyncType
     {
         normal,
-        asrConfigurationServer
+        asrConfigurationServer,
+        StandardError,
+        OnlyOutput,
+        Type1
     }
 }

@@ -295,7 +295,7 @@ namespace Utility
                 string subKey = "";
                 string valueName = "";
 
-                if (element == SystemInfoElement.manufacturer)
+                if (element == SystemInfoElement.systemManufacturer)
                 {
                     subKey = @"HARDWARE\DESCRIPTION\System\BIOS";
                     valueName = "SystemManufacturer";
@@ -436,7 +436,7 @@ namespace Utility
                         {
                             CTR.ReduceCpuTime();
 
-                            if (key == null)
+                            if (ndp == null)
                             {
                                 continue;
                             }
@@ -837,25 +837,25 @@ namespace Utility
                             {
                                 bool updateEstimatedSize = false;
 
-                                if (info.DisplayVersion.CompareTo(infoD.DisplayVersion) > 1)
+                                if (info.DisplayVersion.CompareTo(infoD.DisplayVersion) > 0)
                                 {
                                     infoD.DisplayVersion = info.DisplayVersion;
                                     updateEstimatedSize = true;
                                 }
 
-                                if (info.VersionMajor.CompareTo(infoD.VersionMajor) > 1)
+                                if (info.VersionMajor.CompareTo(infoD.VersionMajor) > 0)
                                 {
                                     infoD.VersionMajor = info.VersionMajor;
                                     updateEstimatedSize = true;
                                 }
 
-                                if (info.VersionMinor.CompareTo(infoD.VersionMinor) > 1)
+                                if (info.VersionMinor.CompareTo(infoD.VersionMinor) > 0)
                                 {
                                     infoD.VersionMinor = info.VersionMinor;
                                     updateEstimatedSize = true;
                                 }
 
-                                if (info.InstallDate.CompareTo(infoD.InstallDate) > 1)
+                                if (info.InstallDate.CompareTo(infoD.InstallDate) > 0)
                                 {
                                     infoD.InstallDate = info.InstallDate;
                                     updateEstimatedSize = true;

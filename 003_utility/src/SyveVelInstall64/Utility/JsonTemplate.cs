@@ -35,7 +35,7 @@ namespace Utility
                             ". " + Util.GetExceptionMsg(ex));
                         if (ex.GetType() == typeof(ThreadInterruptedException)) throw new ThreadInterruptedException();
 
-                        if (isReturnWithExistingOne) return Parameters.SystemKey;
+                        if (isReturnWithExistingOne) return Parameters.AccountId;
                         return "";
                     }
 
@@ -45,7 +45,7 @@ namespace Utility
                         Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(),
                             "Json does not include accountId key. File = " + Path.GetFileName(file) + ".");
 
-                        if (isReturnWithExistingOne) return Parameters.SystemKey;
+                        if (isReturnWithExistingOne) return Parameters.AccountId;
                         return "";
                     }
 
@@ -58,7 +58,7 @@ namespace Utility
                 if (ex.GetType() == typeof(ThreadInterruptedException)) throw new ThreadInterruptedException();
             }
 
-            if (isReturnWithExistingOne) return Parameters.SystemKey;
+            if (isReturnWithExistingOne) return Parameters.AccountId;
             return "";
         }
 

@@ -150,7 +150,7 @@ namespace DorvoZa
                 if (!option.ToLower().Contains("--no-prompt")) arg = arg + " --no-prompt";
                 TimeSpan waitingTime = Parameters.WaitingTime_InstallCloudEndureAgent;
                 string stdout = ps.StartProcess(cmd, arg, out string stderr, out bool canStop, out int exitCode, out string error, waitingTime,
-                    Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.None, null, "y" + Environment.NewLine, null);
+                    Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.normal, null, "y" + Environment.NewLine, null);
                 Parameters.CTR.ReduceCpuTime();
                 if (stderr != "")
                 {
@@ -210,7 +210,7 @@ namespace DorvoZa
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
                     stdout = ps.StartProcess(cmd, arg, out stderr, out canStop, out exitCode, out error, waitingTime, 
-                        Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.None, null, "y" + Environment.NewLine, null);
+                        Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.normal, null, "y" + Environment.NewLine, null);
                     Parameters.CTR.ReduceCpuTime();
                     if (stderr != "")
                     {
@@ -333,7 +333,7 @@ namespace DorvoZa
                 string arg = "--remove";
                 TimeSpan waitingTime = Parameters.WaitingTime_InstallCloudEndureAgent;
                 string stdout = ps.StartProcess(cmd, arg, out string stderr, out bool canStop, out int exitCode, out string error, waitingTime, 
-                    Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.None, null, null, null);
+                    Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.normal, null, null, null);
                 Parameters.CTR.ReduceCpuTime();
                 if (stderr != "")
                 {

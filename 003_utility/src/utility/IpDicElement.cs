@@ -1,0 +1,8 @@
+namespace Utility
+{
+    public class IpDicElement
+    {
+        public string mac = "";
+        public string mask = "";
+    }
+}

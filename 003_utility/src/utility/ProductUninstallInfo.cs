@@ -1,0 +1,8 @@
+namespace Utility
+{
+    public class ProductUninstallInfo
+    {
+        public string uninstallString = "";
+        public string quietUninstallString = "";
+    }
+}
