@@ -11,7 +11,7 @@ namespace SyveVel
     class MsSqlDbIo : ThreadBase
     {
         protected CpuTimeReduction CTR = new CpuTimeReduction();
-        private TagName tagName = TagName.mssql_dbio;
+        private TagName tagName = TagName.MS_SQL_DB_IO_DATA;
         private DateTime previousTime_checkMonitor;
         private DateTime previousTime_record;
         private DateTime previousTime_updateSqlInst;

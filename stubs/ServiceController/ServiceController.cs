@@ -2,7 +2,7 @@
 // System.ServiceProcess.ServiceController (Mono's throws NotImplementedException). Compiled into Utility.
 // A service is registered under HKLM\SYSTEM\CurrentControlSet\Services\<name>: ImagePath (the .exe),
 // DisplayName, and Environment (REG_MULTI_SZ "NAME=value", added to the service's environment, as on Windows).
-// Start runs `mono-service -l:<lock> -n:<name> -d:<folder> <ImagePath>`; the service is Running while the
+// Start runs `mono-service -l:<lock> -n:<name> -d:<folder> <ImagePath>` (mono-service.exe in the background); the service is Running while the
 // pid in its lock file (<temp>/<name>.scm.lock) lives; Stop sends it SIGTERM, which makes mono-service call OnStop.
 using System;
 using System.Diagnostics;
@@ -74,8 +74,10 @@ namespace Utility
             {
                 if (RunningPid() != 0) throw new InvalidOperationException("An instance of the service is already running.");
                 string image = (string)key.GetValue("ImagePath");
-                ProcessStartInfo psi = new ProcessStartInfo("mono-service",
-                    "-l:\"" + LockFile + "\" -n:" + ServiceName + " -d:\"" + Path.GetDirectoryName(image) + "\" \"" + image + "\"");
+                // As the mono-service script does, but through bash, which keeps ProgramFiles(x86) in the environment.
+                string monoService = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
+                ProcessStartInfo psi = new ProcessStartInfo("bash", "-c 'exec mono \"$0\" \"$@\" </dev/null >/dev/null 2>&1 &' \"" + monoService
+                    + "\" \"-l:" + LockFile + "\" -n:" + ServiceName + " \"-d:" + Path.GetDirectoryName(image) + "\" \"" + image + "\"");
                 psi.UseShellExecute = false;
                 foreach (string item in (key.GetValue("Environment") as string[]) ?? new string[0])
                 {

@@ -62,21 +62,21 @@ namespace SyveVel
                 Thread.Sleep(Parameters.InitialDelay + Parameters.AgentExtraTimeForNewSystemKey);
 
                 #region Wipe some scratch files
-                FileDbHelper.WipeScratchFile(TagName.other_SystemInfo.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_NicInfo.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_DiskDrive.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_VhdMapping.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_MountedStorageImage.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_MacAddressMapping.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_HttpSys.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_HttpInfo.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_InstalledPrograms.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_CloudInfo.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_IisLog.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_Dns.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_ArpTable.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_ServicesData.ToString(), Parameters.CTR);
-                FileDbHelper.WipeScratchFile(TagName.other_OracleDbData.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.SYSTEM_INFO_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.NIC_INFO_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.DISKDRIVE_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.VHD_MAPPING_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.MOUNTED_STORAGE_IMAGE_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.MAC_ADDRESS_MAPPING_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.URL_GROUP_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.HTTP_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.INSTALLED_PROGRAMS_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.CLOUD_INFO_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.IIS_LOG_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.DNS_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.ARP_TABLE_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.SERVICES_DATA.ToString(), Parameters.CTR);
+                FileDbHelper.WipeScratchFile(TagName.ORACLE_DB_DATA.ToString(), Parameters.CTR);
                 #endregion
 
                 #region Get the current timestamp
@@ -128,13 +128,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record SystemInfo
-                    bool status = SelectiveDc.GetStatus(TagName.other_SystemInfo, out bool isStatusChanged, out bool isActive);
+                    bool status = SelectiveDc.GetStatus(TagName.SYSTEM_INFO_DATA, out bool isStatusChanged, out bool isActive);
                     if (isStatusChanged)
                         systemInfoPrevTime = currTimestamp - Parameters.AgentSystemInfoInterval;
 
                     if (status && systemInfoPrevTime + Parameters.AgentSystemInfoInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_SystemInfo.ToString();
+                        nextTag = TagName.SYSTEM_INFO_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -167,13 +167,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record NicInfo
-                    status = SelectiveDc.GetStatus(TagName.other_NicInfo, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.NIC_INFO_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         nicInfoPrevTime = currTimestamp - Parameters.AgentNicInfoInterval;
 
                     if (status && nicInfoPrevTime + Parameters.AgentNicInfoInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_NicInfo.ToString();
+                        nextTag = TagName.NIC_INFO_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -191,13 +191,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record DiskDrive
-                    status = SelectiveDc.GetStatus(TagName.other_DiskDrive, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.DISKDRIVE_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         diskDrivePrevTime = currTimestamp - Parameters.AgentDiskDriveInterval;
 
                     if (status && diskDrivePrevTime + Parameters.AgentDiskDriveInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_DiskDrive.ToString();
+                        nextTag = TagName.DISKDRIVE_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -215,13 +215,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record VhdMapping
-                    status = SelectiveDc.GetStatus(TagName.other_VhdMapping, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.VHD_MAPPING_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         vhdMappingPrevTime = currTimestamp - Parameters.AgentVhdMappingInterval;
 
                     if (status && vhdMappingPrevTime + Parameters.AgentVhdMappingInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_VhdMapping.ToString();
+                        nextTag = TagName.VHD_MAPPING_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -239,13 +239,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record MountedStorageImage
-                    status = SelectiveDc.GetStatus(TagName.other_MountedStorageImage, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.MOUNTED_STORAGE_IMAGE_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         mountedStorageImagePrevTime = currTimestamp - Parameters.AgentMountedStorageImageInterval;
 
                     if (status && mountedStorageImagePrevTime + Parameters.AgentMountedStorageImageInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_MountedStorageImage.ToString();
+                        nextTag = TagName.MOUNTED_STORAGE_IMAGE_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -263,13 +263,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record MacAddressMapping
-                    status = SelectiveDc.GetStatus(TagName.other_MacAddressMapping, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.MAC_ADDRESS_MAPPING_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         macAddressMappingPrevTime = currTimestamp - Parameters.AgentMacAddressMappingInterval;
 
                     if (status && macAddressMappingPrevTime + Parameters.AgentMacAddressMappingInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_MacAddressMapping.ToString();
+                        nextTag = TagName.MAC_ADDRESS_MAPPING_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -287,13 +287,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record HttpSys
-                    status = SelectiveDc.GetStatus(TagName.other_HttpSys, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.URL_GROUP_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         httpSysPrevTime = currTimestamp - Parameters.AgentHttpSysInterval;
 
                     if (status && httpSysPrevTime + Parameters.AgentHttpSysInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_HttpSys.ToString();
+                        nextTag = TagName.URL_GROUP_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -317,13 +317,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record HttpInfo
-                    status = SelectiveDc.GetStatus(TagName.other_HttpInfo, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.HTTP_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         httpInfoPrevTime = currTimestamp - Parameters.AgentHttpInfoInterval;
 
                     if (status && httpInfoPrevTime + Parameters.AgentHttpInfoInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_HttpInfo.ToString();
+                        nextTag = TagName.HTTP_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -341,13 +341,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record CloudInfo
-                    status = SelectiveDc.GetStatus(TagName.other_CloudInfo, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.CLOUD_INFO_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         cloudInfoPrevTime = currTimestamp - Parameters.AgentCloudInfoInterval;
 
                     if (status && cloudInfoPrevTime + Parameters.AgentCloudInfoInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_CloudInfo.ToString();
+                        nextTag = TagName.CLOUD_INFO_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -365,13 +365,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record IisLog
-                    status = SelectiveDc.GetStatus(TagName.other_IisLog, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.IIS_LOG_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         iisLogPrevTime = currTimestamp - Parameters.AgentIisLogInterval;
 
                     if (status && iisLogPrevTime + Parameters.AgentIisLogInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_IisLog.ToString();
+                        nextTag = TagName.IIS_LOG_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -389,13 +389,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record Dns
-                    status = SelectiveDc.GetStatus(TagName.other_Dns, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.DNS_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         dnsPrevTime = currTimestamp - Parameters.AgentDnsInterval;
 
                     if (status && dnsPrevTime + Parameters.AgentDnsInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_Dns.ToString();
+                        nextTag = TagName.DNS_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -413,13 +413,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record ArpTable
-                    status = SelectiveDc.GetStatus(TagName.other_ArpTable, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.ARP_TABLE_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         arpTablePrevTime = currTimestamp - Parameters.AgentArpTableInterval;
 
                     if (status && arpTablePrevTime + Parameters.AgentArpTableInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_ArpTable.ToString();
+                        nextTag = TagName.ARP_TABLE_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -437,13 +437,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record ServicesData
-                    status = SelectiveDc.GetStatus(TagName.other_ServicesData, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.SERVICES_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         servicesDataPrevTime = currTimestamp - Parameters.AgentServicesDataInterval;
 
                     if (status && servicesDataPrevTime + Parameters.AgentServicesDataInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_ServicesData.ToString();
+                        nextTag = TagName.SERVICES_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -461,13 +461,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record InstalledPrograms
-                    status = SelectiveDc.GetStatus(TagName.other_InstalledPrograms, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.INSTALLED_PROGRAMS_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         installedProgramsPrevTime = currTimestamp - Parameters.AgentInstalledProgramsInterval;
 
                     if (status && installedProgramsPrevTime + Parameters.AgentInstalledProgramsInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_InstalledPrograms.ToString();
+                        nextTag = TagName.INSTALLED_PROGRAMS_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -485,13 +485,13 @@ namespace SyveVel
                     #endregion
 
                     #region Record OracleDbData
-                    status = SelectiveDc.GetStatus(TagName.other_OracleDbData, out isStatusChanged, out isActive);
+                    status = SelectiveDc.GetStatus(TagName.ORACLE_DB_DATA, out isStatusChanged, out isActive);
                     if (isStatusChanged)
                         oracleDbDataPrevTime = currTimestamp - Parameters.AgentOracleDbDataInterval;
 
                     if (status && oracleDbDataPrevTime + Parameters.AgentOracleDbDataInterval <= currTimestamp)
                     {
-                        nextTag = TagName.other_OracleDbData.ToString();
+                        nextTag = TagName.ORACLE_DB_DATA.ToString();
                         if (isFirstRun)
                             Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with " + nextTag + ".");
 
@@ -2029,7 +2029,7 @@ namespace SyveVel
                             }
 
                             Dictionary<string, string> dic = new Dictionary<string, string>();
-                            dic.Add("log_format", IisLogFormat.W3C_ex.ToString());
+                            dic.Add("log_format", IisLogFormat.w3c.ToString());
                             dic.Add("log_time", Util.GetTimestampStr(dt, false));
 
                             for (int j = 0; j < validIdx.Count; j++)
@@ -2108,7 +2108,7 @@ namespace SyveVel
                             }
 
                             Dictionary<string, string> dic = new Dictionary<string, string>();
-                            dic.Add("log_format", IisLogFormat.W3C_in.ToString());
+                            dic.Add("log_format", IisLogFormat.iis.ToString());
                             dic.Add("log_time", Util.GetTimestampStr(dt, false));
                             dic.Add("s_ip", tokens[6]);
                             dic.Add("cs_uri_stem", tokens[13]);
@@ -2199,7 +2199,7 @@ namespace SyveVel
                             }
 
                             Dictionary<string, string> dic = new Dictionary<string, string>();
-                            dic.Add("log_format", IisLogFormat.NCSA.ToString());
+                            dic.Add("log_format", IisLogFormat.ncsa.ToString());
                             dic.Add("log_time", Util.GetTimestampStr(dt, false));
                             string[] tempStr = Regex.Split(tokens[6], "[?]");
                             dic.Add("cs_uri_stem", tempStr[0]);

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.ServiceProcess;
 using Newtonsoft.Json;
 using Utility;
-using Utility.ModelObjects;
 using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 

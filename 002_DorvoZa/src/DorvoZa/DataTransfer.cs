@@ -90,7 +90,7 @@ namespace DorvoZa
                     }
                         FileType fileType = GetFileType(fileInfo.Name);
 
-                        if (fileType == FileType.UNKNOWN || (Parameters.CmdEnabled[8] && fileType == FileType.LOG) || (Parameters.CmdEnabled[9] && fileType == FileType.LW))
+                        if (fileType == FileType.Unknown || (Parameters.CmdEnabled[8] && fileType == FileType.WindowsLog) || (Parameters.CmdEnabled[9] && fileType == FileType.WindowsData))
                         {
                             FileHelper.DeleteFile(fileInfo.FullName);
                             continue;
@@ -181,7 +181,7 @@ namespace DorvoZa
                     throw new ThreadInterruptedException();
                 }
             }
-            return FileType.UNKNOWN;
+            return FileType.Unknown;
         }
 
         [PermissionSet(SecurityAction.LinkDemand, Name = "FullTrust")]
@@ -207,7 +207,7 @@ namespace DorvoZa
                     if (result != "")
                     {
 
-                        if (Curl.UploadFile(url, systemKey, accountId, result, fileName, NumOfAttempts, CurlWaitingTime, FileType.LOG))
+                        if (Curl.UploadFile(url, systemKey, accountId, result, fileName, NumOfAttempts, CurlWaitingTime, FileType.WindowsLog))
                         {
                             if (!Parameters.IsDebugMsi)
                             {

@@ -109,7 +109,7 @@ namespace DorvoZa
 
                 // get UUID
                 registerInfo.uuid = Util.GetUuid(CTR);
-                registerInfo.platform = OsType.WINDOWS.ToString().ToUpper();
+                registerInfo.platform = OsType.Windows.ToString().ToUpper();
 
                 registerInfo.dataType = Parameters.IsAgentlessDC ? 2 : 1;
                 Logger.WriteLine(null, "Here is host info.");

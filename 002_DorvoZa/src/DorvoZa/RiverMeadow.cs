@@ -20,7 +20,7 @@ namespace DorvoZa
 
         string productName = "RMS Agent";
 
-        private static string LogTagName { get { return TagName.LOG_MWS_LOG.ToString(); } }
+        private static string LogTagName { get { return TagName.RIVERMEADOW_INSTALLATION_LOG_DATA.ToString(); } }
 
         private static void RecordLog(Dictionary<string, string> info, string summary, string msiOrUninstallLogBody)
         {
@@ -74,8 +74,8 @@ namespace DorvoZa
 
         private void Main_AgentInstall()
         {
-            ThirdPartyStatus status = new ThirdPartyStatus(JsonKey.LOG__3RD.ToString(), JsonKey.INSTALL.ToString(), "");
-            status.RemoveProperty(JsonKey.UNINSTALL.ToString());
+            ThirdPartyStatus status = new ThirdPartyStatus(JsonKey.riverMeadowAgent.ToString(), JsonKey.installStatus.ToString(), "");
+            status.RemoveProperty(JsonKey.uninstallStatus.ToString());
             Dictionary<string, string> info = new Dictionary<string, string>();
             string MsiLogFile = LocalStorage.GetRiverMeadowInstallLogFile();
             try
@@ -85,7 +85,7 @@ namespace DorvoZa
 
                 string summary = "";
                 string procOut = "";
-                string statusString = InstallationStatus.Install_CloudEndure_Agent.ToString().Replace("_", " ");
+                string statusString = InstallationStatus.Downloading_installer_file.ToString().Replace("_", " ");
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), statusString);
                 status.SetStatus(statusString);
 
@@ -96,7 +96,7 @@ namespace DorvoZa
                     summary = "Failed to download the installer file from Agent Manager.";
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
                     MultipleFileAccess.WriteAllText(MsiLogFile, summary);
 
                     RecordLog(info, summary, null);
@@ -111,7 +111,7 @@ namespace DorvoZa
                         summary = "Failed to verify that the installer file is signed by a code signing certificate. Verify return code = " + retCode_WinVerifyTrust.ToString() + ".";
                         Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                        status.SetStatus(InstallationStatus.Error.ToString());
+                        status.SetStatus(InstallationStatus.failure.ToString());
                         MultipleFileAccess.WriteAllText(MsiLogFile, summary);
 
                         RecordLog(info, summary, null);
@@ -120,7 +120,7 @@ namespace DorvoZa
                 }
                 Parameters.CTR.ReduceCpuTime();
 
-                statusString = InstallationStatus.In_Installation_of_CloudEndure_Agent.ToString().Replace("_", " ");
+                statusString = InstallationStatus.Installing_RiverMeadow_agent.ToString().Replace("_", " ");
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), statusString);
                 status.SetStatus(statusString);
 
@@ -142,7 +142,7 @@ namespace DorvoZa
                     summary += "Detail: " + error;
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
 
                     string bodyForEmail = (string.IsNullOrEmpty(msiLog) ? summary : summary + Environment.NewLine + Environment.NewLine + msiLog);
 
@@ -165,7 +165,7 @@ namespace DorvoZa
 
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
 
                     string bodyForEmail = (string.IsNullOrEmpty(msiLog) ? summary : summary + Environment.NewLine + Environment.NewLine + msiLog);
 
@@ -186,7 +186,7 @@ namespace DorvoZa
 
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
 
                     string bodyForEmail = (string.IsNullOrEmpty(msiLog) ? summary : summary + Environment.NewLine + Environment.NewLine + msiLog);
 
@@ -209,7 +209,7 @@ namespace DorvoZa
 
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
 
                     string bodyForEmail = (string.IsNullOrEmpty(msiLog) ? summary : summary + Environment.NewLine + Environment.NewLine + msiLog);
 
@@ -227,7 +227,7 @@ namespace DorvoZa
                 }
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                status.SetStatus(InstallationStatus.Completed.ToString());
+                status.SetStatus(InstallationStatus.success.ToString());
 
                 string body = summary + Environment.NewLine + Environment.NewLine + msiLog;
 
@@ -241,7 +241,7 @@ namespace DorvoZa
                 summary += "Detail: " + Util.GetExceptionMsg(x);
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                status.SetStatus(InstallationStatus.Error.ToString());
+                status.SetStatus(InstallationStatus.failure.ToString());
                 try { MultipleFileAccess.WriteAllText(MsiLogFile, summary); }
                 catch { }
 
@@ -255,13 +255,13 @@ namespace DorvoZa
 
         private void Main_AgentUninstall()
         {
-            ThirdPartyStatus status = new ThirdPartyStatus(JsonKey.LOG__3RD.ToString(), JsonKey.UNINSTALL.ToString(), "");
-            status.RemoveProperty(JsonKey.INSTALL.ToString());
+            ThirdPartyStatus status = new ThirdPartyStatus(JsonKey.riverMeadowAgent.ToString(), JsonKey.uninstallStatus.ToString(), "");
+            status.RemoveProperty(JsonKey.installStatus.ToString());
             Dictionary<string, string> info = new Dictionary<string, string>();
             string MsiLogFile = LocalStorage.GetRiverMeadowUninstallLogFile();
             try
             {
-                string statusString = InstallationStatus.Uninstall_CloudEndure_Agent.ToString().Replace("_", " ");
+                string statusString = InstallationStatus.Uninstalling_RiverMeadow_agent.ToString().Replace("_", " ");
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), statusString);
                 status.SetStatus(statusString);
 
@@ -276,7 +276,7 @@ namespace DorvoZa
                     summary += "Detail: " + result;
                     Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                    status.SetStatus(InstallationStatus.Error.ToString());
+                    status.SetStatus(InstallationStatus.failure.ToString());
                     msiLog = "";
                     if (FileHelper.FileExists(MsiLogFile))
                     {
@@ -295,7 +295,7 @@ namespace DorvoZa
                 summary = productName + " uninstallation was successful.";
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                status.SetStatus(InstallationStatus.Completed.ToString());
+                status.SetStatus(InstallationStatus.success.ToString());
                 msiLog = "";
                 if (FileHelper.FileExists(MsiLogFile))
                 {
@@ -314,7 +314,7 @@ namespace DorvoZa
                 summary += "Detail: " + Util.GetExceptionMsg(x);
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                status.SetStatus(InstallationStatus.Error.ToString());
+                status.SetStatus(InstallationStatus.failure.ToString());
                 string msiLog = "";
                 try
                 {

@@ -97,16 +97,16 @@ namespace DorvoZa
         {
             string installLogFileContents = "";
 
-            string tmpLogTag = TagName.DmaInstallLog.ToString();
-            string outputTag = TagName.DmaInstallOutput.ToString();
+            string tmpLogTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
+            string outputTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
-                JsonKey.ThirdPartyStatus.ToString(),
-                JsonKey.dma_install.ToString(),
+                JsonKey.dma.ToString(),
+                JsonKey.installStatus.ToString(),
                 ""
                 );
 
-            thirdPartyStatus.RemoveProperty(JsonKey.dma_uninstall.ToString());
+            thirdPartyStatus.RemoveProperty(JsonKey.uninstallStatus.ToString());
 
             Dictionary<string, string> reportItem = new Dictionary<string, string>();
 
@@ -118,7 +118,7 @@ namespace DorvoZa
                 string resultText = "";
                 string installProcessStdout = "";
 
-                string status = InstallationStatus.Downloading_installer.ToString().Replace("_", " ");
+                string status = InstallationStatus.Downloading_installer_file.ToString().Replace("_", " ");
                 WriteLine(MethodBase.GetCurrentMethod(), status);
                 thirdPartyStatus.SetStatus(status);
 
@@ -131,7 +131,7 @@ namespace DorvoZa
                     resultText = "Failed to download the installer file from Agent Manager.";
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -146,7 +146,7 @@ namespace DorvoZa
                         " Verify return code = " + verifyReturnCode.ToString() + ".";
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -156,7 +156,7 @@ namespace DorvoZa
                 Parameters.CTR.ReduceCpuTime();
 
                 // Execute the DMA installer
-                status = InstallationStatus.Installing.ToString().Replace("_", " ");
+                status = InstallationStatus.Installing_DMA.ToString().Replace("_", " ");
                 WriteLine(MethodBase.GetCurrentMethod(), status);
                 thirdPartyStatus.SetStatus(status);
 
@@ -184,7 +184,7 @@ namespace DorvoZa
                     resultText += "Detail: " + errorMsg;
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -203,7 +203,7 @@ namespace DorvoZa
                     }
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -220,7 +220,7 @@ namespace DorvoZa
                     }
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -239,7 +239,7 @@ namespace DorvoZa
                     }
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -255,7 +255,7 @@ namespace DorvoZa
                 }
                 WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                thirdPartyStatus.SetStatus(InstallationStatus.Success.ToString());
+                thirdPartyStatus.SetStatus(InstallationStatus.success.ToString());
                 reportItem["data"] = resultText;
                 FileDbHelper.Record("",
                     reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -268,7 +268,7 @@ namespace DorvoZa
                 resultText += "Detail: " + Util.GetExceptionMsg(ex);
                 WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                 reportItem["data"] = resultText;
                 FileDbHelper.Record("",
                     reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -295,16 +295,16 @@ namespace DorvoZa
 
         void Main_Uninstall()
         {
-            string tmpLogTag = TagName.DmaInstallLog.ToString();
-            string outputTag = TagName.DmaInstallOutput.ToString();
+            string tmpLogTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
+            string outputTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
-                JsonKey.ThirdPartyStatus.ToString(),
-                JsonKey.dma_uninstall.ToString(),
+                JsonKey.dma.ToString(),
+                JsonKey.uninstallStatus.ToString(),
                 ""
                 );
 
-            thirdPartyStatus.RemoveProperty(JsonKey.dma_install.ToString());
+            thirdPartyStatus.RemoveProperty(JsonKey.installStatus.ToString());
 
             Dictionary<string, string> reportItem = new Dictionary<string, string>();
 
@@ -313,7 +313,7 @@ namespace DorvoZa
                 // Uninstall 
                 string uninstallLogFile = LocalStorage.GetDmaUninstallLogFile();
 
-                string status = InstallationStatus.Uninstalling.ToString().Replace("_", " ");
+                string status = InstallationStatus.Uninstalling_DMA.ToString().Replace("_", " ");
                 WriteLine(MethodBase.GetCurrentMethod(), status);
                 thirdPartyStatus.SetStatus(status);
 
@@ -328,7 +328,7 @@ namespace DorvoZa
                     resultText += "Detail: " + result;
                     WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                    thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                    thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                     reportItem["data"] = resultText;
                     FileDbHelper.Record("",
                         reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -340,7 +340,7 @@ namespace DorvoZa
                 resultText = productName + " uninstallation was successful.";
                 WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                thirdPartyStatus.SetStatus(InstallationStatus.Success.ToString());
+                thirdPartyStatus.SetStatus(InstallationStatus.success.ToString());
                 reportItem["data"] = resultText;
                 FileDbHelper.Record("",
                     reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -361,7 +361,7 @@ namespace DorvoZa
                 resultText += "Detail: " + Util.GetExceptionMsg(ex);
                 WriteLine(MethodBase.GetCurrentMethod(), resultText);
 
-                thirdPartyStatus.SetStatus(InstallationStatus.Failure.ToString());
+                thirdPartyStatus.SetStatus(InstallationStatus.failure.ToString());
                 reportItem["data"] = resultText;
                 FileDbHelper.Record("",
                     reportItem, tmpLogTag, DateTime.UtcNow, null, Parameters.CTR);
@@ -377,10 +377,10 @@ namespace DorvoZa
 
         void Main_RunAssessment()
         {
-            string tmpLogTag = TagName.DmaAssessmentReport.ToString();
+            string tmpLogTag = TagName.DMA_ASSESSMENT_REPORT_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
-                JsonKey.ThirdPartyStatus.ToString(),
+                JsonKey.dma.ToString(),
                 JsonKey.dma.ToString(),
                 ""
                 );
@@ -550,12 +550,12 @@ namespace DorvoZa
                         message = "authType value is empty.";
                         break;
                     }
-                    if (authType != AuthenticationType.WINDOWS_AUTHENTICATION.ToString())
+                    if (authType != AuthenticationType.Windows.ToString())
                     {
-                        if (authType != AuthenticationType.SQL_SERVER_AUTHENTICATION.ToString())
+                        if (authType != AuthenticationType.SqlServer.ToString())
                         {
-                            message = "authType is " + authType + ". authType must be " + AuthenticationType.WINDOWS_AUTHENTICATION.ToString() +
-                            " or " + AuthenticationType.SQL_SERVER_AUTHENTICATION.ToString() + ".";
+                            message = "authType is " + authType + ". authType must be " + AuthenticationType.Windows.ToString() +
+                            " or " + AuthenticationType.SqlServer.ToString() + ".";
                             break;
                         }
                     }
@@ -686,13 +686,13 @@ namespace DorvoZa
                         // ex. "Server=sql_instance;Initial Catalog=test;Integrated Security=true"
                         string arg = "/AssessmentName=\"TestAssessment\" /AssessmentDatabases=\"Server=" + instanceToAssess + ";Initial Catalog=" + databaseName + ";";
                         string argWithoutPassword = arg;
-                        if (authType == AuthenticationType.SQL_SERVER_AUTHENTICATION.ToString())
+                        if (authType == AuthenticationType.SqlServer.ToString())
                         {
                             // db username/password authentication
                             arg += "User Id=" + userName + ";Password=\"" + SecureStringHelper.GetStringFromSS(password) + "\";\" ";
                             argWithoutPassword += "User Id=" + userName + ";Password=\"***\";\" ";
                         }
-                        else if (authType == AuthenticationType.WINDOWS_AUTHENTICATION.ToString())
+                        else if (authType == AuthenticationType.Windows.ToString())
                         {
                             // Integrated windows authentication
                             arg += "Integrated Security=true\" ";
@@ -725,7 +725,7 @@ namespace DorvoZa
                         string processTimeoutError;
 
                         TimeSpan totalWaitingTime = Parameters.WaitingTime_InstallAsrConfigServer;
-                        if (authType == AuthenticationType.WINDOWS_AUTHENTICATION.ToString())
+                        if (authType == AuthenticationType.Windows.ToString())
                         {
                             result = ProcessHelper.StartProcessWithUser(userName, password,
                                 executablePath, arg, out output, out isFinished, out exitCode,
@@ -836,11 +836,11 @@ namespace DorvoZa
                         reportItem["target_platform"] = targetPlatform;
                         reportItem["data"] = MultipleFileAccess.ReadAllText(LocalStorage.GetDmaAssessmentReportFile());
                         FileDbHelper.Record("",
-                            reportItem, TagName.DmaAssessmentResult.ToString(), DateTime.UtcNow, null, Parameters.CTR);
+                            reportItem, TagName.DMA_ASSESSMENT_OUTPUT_DATA.ToString(), DateTime.UtcNow, null, Parameters.CTR);
                     }
                 }
 
-                thirdPartyStatus.SetStatus(InstallationStatus.Success.ToString());
+                thirdPartyStatus.SetStatus(InstallationStatus.success.ToString());
                 WriteLine(MethodBase.GetCurrentMethod(), "DMA assessment finished successfully.");
                 return;
             }

@@ -42,6 +42,7 @@ namespace Utility
         Uninstalling_DMA,
 
         Installing_RiverMeadow_agent,
-        Uninstalling_RiverMeadow_agent
+        Uninstalling_RiverMeadow_agent,
+        AlreadyInstalled
     }
 }

@@ -15,6 +15,7 @@ namespace Utility
         commandStatus,
         assessmentStatus,
 
-        msSql
+        msSql,
+        ebroot
     }
 }

@@ -61,5 +61,6 @@ namespace Utility
         DMA_ASSESSMENT_REPORT_DATA = 49,
 
         RIVERMEADOW_INSTALLATION_LOG_DATA = 50,
+        HOTFIX = 51,
     }
 }

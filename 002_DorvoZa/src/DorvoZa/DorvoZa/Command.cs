@@ -48,7 +48,7 @@ namespace DorvoZa
                 Util.CheckMemory("After GetCommand()");
 
                 // 1.  commandList
-                RunCommand(CmdType.command, commandL, CTR);
+                RunCommand(CmdType.continuousCmd, commandL, CTR);
 
                 Util.CheckMemory("After RunCommand(1)");
 
@@ -65,7 +65,7 @@ namespace DorvoZa
                     if (oneTimeCommandNextSeq == oneTimeCommandSeq)
                     {
                         oneTimeCommandNextSeq = oneTimeCommandNextSeq + 1;
-                        RunCommand(CmdType.oneTimeCommand, oneTimeCommandL, CTR);
+                        RunCommand(CmdType.oneTimeCmd, oneTimeCommandL, CTR);
 
                         Util.CheckMemory("After RunCommand(2)");
                     }
@@ -291,7 +291,7 @@ namespace DorvoZa
                         if (logCommandMsg == true)
                         {
                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
-                                "The watchdog received " + AllCommand.RUN_AGENT.ToString() +
+                                "The watchdog received " + AllCommand.RUN.ToString() +
                                 " command when the agent status is " + status.ToString() + ".", "", true);
                         }
 
@@ -349,7 +349,7 @@ namespace DorvoZa
                     if (logCommandMsg == true)
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
-                            "The watchdog got " + AllCommand.STOP_AGENT.ToString() +
+                            "The watchdog got " + AllCommand.STOP.ToString() +
                             " command when the agent status is " + status.ToString() + ".",
                             "", true);
                     }
@@ -452,19 +452,19 @@ namespace DorvoZa
                 {
                     CTR.ReduceCpuTime();
 
-                    if (s == AllCommand.NOTHING.ToString())
+                    if (s == AllCommand.NO_CMD.ToString())
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                             "The watchdog received " + s + " command.", "", true);
                     }
-                    else if (s == AllCommand.STOP_AGENT.ToString())
+                    else if (s == AllCommand.STOP.ToString())
                     {
-                        commandReceived[(int)AllCommand.STOP_AGENT] = true;
+                        commandReceived[(int)AllCommand.STOP] = true;
 
-                        if (Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] == false)
+                        if (Parameters.CmdEnabled[(int)AllCommand.STOP] == false)
                         {
-                            MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP_AGENT.ToString()), "1");
-                            Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] = true;
+                            MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP.ToString()), "1");
+                            Parameters.CmdEnabled[(int)AllCommand.STOP] = true;
                         }
 
                         StopAgent(true);
@@ -473,22 +473,22 @@ namespace DorvoZa
                     {
                         CTR.ReduceCpuTime();
 
-                        if (s == AllCommand.RUN_AGENT.ToString())
+                        if (s == AllCommand.RUN.ToString())
                         {
-                            if (Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] == true)
+                            if (Parameters.CmdEnabled[(int)AllCommand.STOP] == true)
                             {
-                                MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP_AGENT.ToString()), "0");
-                                Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] = false;
+                                MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP.ToString()), "0");
+                                Parameters.CmdEnabled[(int)AllCommand.STOP] = false;
                             }
 
                             RunAgent(true);
                         }
-                        else if (s == AllCommand.START_AGENT.ToString())
+                        else if (s == AllCommand.RUN_ANYWAY.ToString())
                         {
-                            if (Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] == true)
+                            if (Parameters.CmdEnabled[(int)AllCommand.STOP] == true)
                             {
-                                MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP_AGENT.ToString()), "0");
-                                Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] = false;
+                                MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP.ToString()), "0");
+                                Parameters.CmdEnabled[(int)AllCommand.STOP] = false;
                             }
 
                             MonitorW.StopMonitoringAgent = true;
@@ -518,7 +518,7 @@ namespace DorvoZa
                         {
                             CTR.ReduceCpuTime();
 
-                            if (s == AllCommand.ASR_REPLICATION_STOP.ToString())
+                            if (s == AllCommand.STOP_CLOUDENDURE_AGENT.ToString())
                             {
                                 ServiceControllerStatus ecStatus = ServiceHelper.GetServiceStatus("AwsReplicationService", "windows_service_wrapper");
 
@@ -543,7 +543,7 @@ namespace DorvoZa
                                 ServiceHelper.StopService("AwsReplicationDriverLogger", "windows_service_wrapper");
                                 ServiceHelper.StopService("AwsReplicationLogger", "windows_service_wrapper");
                             }
-                            else if (s == AllCommand.ASR_REPLICATION_RUN.ToString())
+                            else if (s == AllCommand.RUN_CLOUDENDURE_AGENT.ToString())
                             {
                                 ServiceControllerStatus ecStatus = ServiceHelper.GetServiceStatus("AwsReplicationService", "windows_service_wrapper");
 
@@ -571,16 +571,16 @@ namespace DorvoZa
                             {
                                 CTR.ReduceCpuTime();
 
-                                if (s == AllCommand.UNPROTECT_CLOUDENDURE.ToString())
+                                if (s == AllCommand.UNINSTALL_CLOUDENDURE_AGENT.ToString())
                                 {
                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                         "The watchdog received " + s + " command.", "", true);
 
                                     cloudEndure.Uninstall();
                                 }
-                                else if (s.StartsWith(AllCommand.CHANGE_WATCHDOG_STATUS_SEND_INTERVAL.ToString() + "="))
+                                else if (s.StartsWith(AllCommand.SET_WATCHDOG_STATUS_SEND_INTERVAL.ToString() + "="))
                                 {
-                                    commandReceived[(int)AllCommand.CHANGE_WATCHDOG_STATUS_SEND_INTERVAL] = true;
+                                    commandReceived[(int)AllCommand.SET_WATCHDOG_STATUS_SEND_INTERVAL] = true;
 
                                     // WatchdogStatusSendInterval value is stored in file
                                     int intValue;
@@ -594,7 +594,7 @@ namespace DorvoZa
                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                 "The watchdog set WatchdogStatusSendInterval to " + tmp.TotalMinutes.ToString() + " min.", "", true);
 
-                                            MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.CHANGE_WATCHDOG_STATUS_SEND_INTERVAL.ToString()), tmp.TotalMinutes.ToString());
+                                            MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.SET_WATCHDOG_STATUS_SEND_INTERVAL.ToString()), tmp.TotalMinutes.ToString());
 
                                             StatusReporter.WatchdogStatusSendInterval = tmp;
                                         }
@@ -613,7 +613,7 @@ namespace DorvoZa
                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                 "The watchdog received " + s + " command.", "", true);
 
-                                            SelectiveDc.SetDc(new List<TagName> { TagName.CONNECTIONS }, true, CTR);
+                                            SelectiveDc.SetDc(new List<TagName> { TagName.SCAN_CONNECTION_DATA }, true, CTR);
 
                                             Parameters.CmdEnabled[(int)AllCommand.SCAN_CONNECTION] = true;
                                         }
@@ -649,7 +649,7 @@ namespace DorvoZa
                                     {
                                         CTR.ReduceCpuTime();
 
-                                        if (s == AllCommand.BACKUP_WATCHDOG_LOG_SEND.ToString())
+                                        if (s == AllCommand.GET_LOG.ToString())
                                         {
                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                 "The watchdog received " + s + " command.", "", true);
@@ -681,7 +681,7 @@ namespace DorvoZa
                                                 GC.Collect();
                                             }
                                         }
-                                        else if (s == AllCommand.BACKUP_WATCHDOG_LOG_SEND_LINUX.ToString())
+                                        else if (s == AllCommand.GET_LINUX_LOG.ToString())
                                         {
                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                 "The watchdog received " + s + " command.", "", true);
@@ -713,7 +713,7 @@ namespace DorvoZa
                                                 GC.Collect();
                                             }
                                         }
-                                        else if (s == AllCommand.BACKUP_HOST_INFO_SEND.ToString())
+                                        else if (s == AllCommand.GET_HOST_INFO.ToString())
                                         {
                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                 "The watchdog received " + s + " command.", "", true);
@@ -757,7 +757,7 @@ namespace DorvoZa
                                         {
                                             CTR.ReduceCpuTime();
 
-                                            if (s == AllCommand.BACKUP_HOST_INFO_SEND_BACKUP.ToString())
+                                            if (s == AllCommand.GET_HOST_INFO_BACKUP.ToString())
                                             {
                                                 Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                     "The watchdog received " + s + " command.", "", true);
@@ -797,7 +797,7 @@ namespace DorvoZa
                                                     GC.Collect();
                                                 }
                                             }
-                                            else if (s == AllCommand.BACKUP_HOST_INFO_RECOVER.ToString())
+                                            else if (s == AllCommand.RECOVER_HOST_INFO.ToString())
                                             {
                                                 Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                     "The watchdog received " + s + " command.", "", true);
@@ -809,7 +809,7 @@ namespace DorvoZa
                                             {
                                                 CTR.ReduceCpuTime();
 
-                                                if (s == AllCommand.BACKUP_MSI_LOG_SEND.ToString())
+                                                if (s == AllCommand.GET_MSI_LOG.ToString())
                                                 {
                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                         "The watchdog received " + s + " command.", "", true);
@@ -841,7 +841,7 @@ namespace DorvoZa
                                                         GC.Collect();
                                                     }
                                                 }
-                                                else if (s == AllCommand.GENERATE_NEW_UUID_FILE.ToString())
+                                                else if (s == AllCommand.GENERATE_NEW_UUID.ToString())
                                                 {
                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                         "The watchdog received " + s + " command.", "", true);
@@ -853,7 +853,7 @@ namespace DorvoZa
                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                         "New UUID is " + newUUID + ".", "", true);
                                                 }
-                                                else if(s == AllCommand.RUN_REGISTER_AGENT.ToString())
+                                                else if(s == AllCommand.REGISTER.ToString())
                                                 {
                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                         "The watchdog received " + s + " command.", "", true);
@@ -861,7 +861,7 @@ namespace DorvoZa
                                                     InitialTask initialTask = new InitialTask();
                                                     initialTask.RegisterAgent((int)Parameters.InitialTask.REGISTER, Parameters.CTR);
                                                 }
-                                                else if (s == AllCommand.BACKUP_CLOUDENDURE_BIN_LOG_SEND.ToString())
+                                                else if (s == AllCommand.GET_CLOUDENDURE_AGENT_LOG.ToString())
                                                 {
                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                         "The watchdog received " + s + " command.", "", true);
@@ -897,7 +897,7 @@ namespace DorvoZa
                                                 {
                                                     CTR.ReduceCpuTime();
 
-                                                    if (s == AllCommand.PROTECT_CLOUDENDURE.ToString())
+                                                    if (s == AllCommand.INSTALL_CLOUDENDURE_AGENT.ToString())
                                                     {
                                                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                             "The watchdog received " + s + " command.", "", true);
@@ -915,7 +915,7 @@ namespace DorvoZa
                                                             cloudEndure.Install();
                                                         }
                                                     }
-                                                    else if (s == AllCommand.PROTECT_ASR_CONFIG_SERVER.ToString())
+                                                    else if (s == AllCommand.INSTALL_ASR_CONFIGURATION_SERVER.ToString())
                                                     {
                                                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                             "The watchdog received " + s + " command.", "", true);
@@ -931,7 +931,7 @@ namespace DorvoZa
                                                             asr.InstallConfigurationServer();
                                                         }
                                                     }
-                                                    else if (s == AllCommand.PROTECT_ASR_AGENT.ToString())
+                                                    else if (s == AllCommand.INSTALL_ASR_AGENT.ToString())
                                                     {
                                                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                             "The watchdog received " + s + " command.", "", true);
@@ -947,7 +947,7 @@ namespace DorvoZa
                                                             asr.InstallAgent();
                                                         }
                                                     }
-                                                    else if (s == AllCommand.UNPROTECT_ASR_CONFIG_SERVER.ToString())
+                                                    else if (s == AllCommand.UNINSTALL_ASR_CONFIGURATION_SERVER.ToString())
                                                     {
                                                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                             "The watchdog received " + s + " command.", "", true);
@@ -958,14 +958,14 @@ namespace DorvoZa
                                                     {
                                                         CTR.ReduceCpuTime();
 
-                                                        if (s == AllCommand.UNPROTECT_ASR_AGENT.ToString())
+                                                        if (s == AllCommand.UNINSTALL_ASR_AGENT.ToString())
                                                         {
                                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                 "The watchdog received " + s + " command.", "", true);
 
                                                             asr.UninstallAgent();
                                                         }
-                                                        else if(s == AllCommand.GET_ASR_CONFIG_SERVER_PASSPHRASE.ToString())
+                                                        else if(s == AllCommand.GET_ASR_CONFIGURATION_SERVER_PASSPHRASE.ToString())
                                                         {
                                                             Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                 "The watchdog received " + s + " command.", "", true);
@@ -1012,7 +1012,7 @@ namespace DorvoZa
                                                             {
                                                                 CTR.ReduceCpuTime();
 
-                                                                if(s == AllCommand.RUN_ASR_CMD.ToString())
+                                                                if(s == AllCommand.RUN_ASR_CMD_cdpcli.ToString())
                                                                 {
                                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                         "The watchdog received " + s + " command.", "", true);
@@ -1021,14 +1021,14 @@ namespace DorvoZa
 
                                                                     asr.RunCmd(command);
                                                                 }
-                                                                else if (s == AllCommand.AGENT_INSTALL.ToString())
+                                                                else if (s == AllCommand.INSTALL_RIVERMEADOW_AGENT.ToString())
                                                                 {
                                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                         "The watchdog received " + s + " command.", "", true);
 
                                                                     riverMeadow.AgentInstall();
                                                                 }
-                                                                else if (s == AllCommand.AGENT_UNINSTALL.ToString())
+                                                                else if (s == AllCommand.UNINSTALL_RIVERMEADOW_AGENT.ToString())
                                                                 {
                                                                     Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                         "The watchdog received " + s + " command.", "", true);
@@ -1159,19 +1159,19 @@ namespace DorvoZa
 
                                                                             SelectiveDc.SetDc(tagL, false, CTR);
                                                                         }
-                                                                        else if (s == AllCommand.ALLOW_APPLICATIN_ONLY.ToString())
+                                                                        else if (s == AllCommand.DO_NOT_COLLECT_APP_DATA.ToString())
                                                                         {
-                                                                            commandReceived[(int)AllCommand.ALLOW_APPLICATIN_ONLY] = true;
+                                                                            commandReceived[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] = true;
 
                                                                             // Allow applicatin-only
-                                                                            if (Parameters.CmdEnabled[(int)AllCommand.ALLOW_APPLICATIN_ONLY] == false)
+                                                                            if (Parameters.CmdEnabled[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] == false)
                                                                             {
                                                                                 Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                                     "The watchdog received " + s + " command.", "", true);
 
                                                                                 SelectiveDc.SetDc(Parameters.ApplicationDataTagNameV, false, CTR);
 
-                                                                                Parameters.CmdEnabled[(int)AllCommand.ALLOW_APPLICATIN_ONLY] = true;
+                                                                                Parameters.CmdEnabled[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] = true;
                                                                             }
                                                                         }
                                                                         else
@@ -1193,7 +1193,7 @@ namespace DorvoZa
                                                                                     SwitchProduct(s, commandOption, CTR);
                                                                                 }
                                                                             }
-                                                                            else if (s == AllCommand.RESTART_WATCHDOG_SERVICE.ToString())
+                                                                            else if (s == AllCommand.RESTART_WATCHDOG.ToString())
                                                                             {
                                                                                 Logger.WriteLine(MethodBase.GetCurrentMethod(),
                                                                                     "The watchdog received " + s + " command.", "", true);
@@ -1256,33 +1256,33 @@ namespace DorvoZa
                     }
                 }
 
-                if (cmdType == CmdType.command)
+                if (cmdType == CmdType.continuousCmd)
                 {
                     CTR.ReduceCpuTime();
 
                     // Turn off the command if it's not in the list.
-                    if (commandReceived[(int)AllCommand.STOP_AGENT] == false &&
-                        Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] == true)
+                    if (commandReceived[(int)AllCommand.STOP] == false &&
+                        Parameters.CmdEnabled[(int)AllCommand.STOP] == true)
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
-                            "The watchdog stops " + AllCommand.STOP_AGENT.ToString() +
+                            "The watchdog stops " + AllCommand.STOP.ToString() +
                             " command.", "", true);
 
-                        MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP_AGENT.ToString()), "0");
+                        MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.STOP.ToString()), "0");
 
-                        Parameters.CmdEnabled[(int)AllCommand.STOP_AGENT] = false;
+                        Parameters.CmdEnabled[(int)AllCommand.STOP] = false;
 
                         RunAgent(true);
                     }
 
 
-                    if (commandReceived[(int)AllCommand.CHANGE_WATCHDOG_STATUS_SEND_INTERVAL] == false &&
+                    if (commandReceived[(int)AllCommand.SET_WATCHDOG_STATUS_SEND_INTERVAL] == false &&
                         StatusReporter.WatchdogStatusSendInterval != Parameters.WatchdogStatusSendInterval)
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(), 
                             "The watchdog set WatchdogStatusSendInterval to " + Parameters.WatchdogStatusSendInterval.TotalMinutes.ToString() + " min.", "", true);
 
-                        MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.CHANGE_WATCHDOG_STATUS_SEND_INTERVAL.ToString()), Parameters.WatchdogStatusSendInterval.TotalMinutes.ToString());
+                        MultipleFileAccess.WriteAllText(LocalStorage.GetCmdFile(AllCommand.SET_WATCHDOG_STATUS_SEND_INTERVAL.ToString()), Parameters.WatchdogStatusSendInterval.TotalMinutes.ToString());
 
                         StatusReporter.WatchdogStatusSendInterval = Parameters.WatchdogStatusSendInterval;
                     }
@@ -1313,7 +1313,7 @@ namespace DorvoZa
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                             "The watchdog stops SCAN_CONNECTION command.", "", true);
 
-                        SelectiveDc.SetDc(new List<TagName> { TagName.CONNECTIONS }, false, CTR);
+                        SelectiveDc.SetDc(new List<TagName> { TagName.SCAN_CONNECTION_DATA }, false, CTR);
 
                         Parameters.CmdEnabled[(int)AllCommand.SCAN_CONNECTION] = false;
                     }
@@ -1324,7 +1324,7 @@ namespace DorvoZa
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                             "The watchdog stops " + AllCommand.COLLECT_SOFTWARE.ToString() + " command.", "", true);
 
-                        SelectiveDc.SetDc(new List<TagName> { TagName.SOFTWARE, TagName.HOTFIX }, false, CTR);
+                        SelectiveDc.SetDc(new List<TagName> { TagName.INSTALLED_PROGRAMS_DATA, TagName.HOTFIX }, false, CTR);
 
                         Parameters.CmdEnabled[(int)AllCommand.COLLECT_SOFTWARE] = false;
                     }
@@ -1335,7 +1335,7 @@ namespace DorvoZa
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
                             "The watchdog stops " + AllCommand.COLLECT_PROCESS.ToString() + " command.", "", true);
 
-                        SelectiveDc.SetDc(new List<TagName> { TagName.PROCESS }, false, CTR);
+                        SelectiveDc.SetDc(new List<TagName> { TagName.PROCESS_DATA }, false, CTR);
 
                         Parameters.CmdEnabled[(int)AllCommand.COLLECT_PROCESS] = false;
                     }
@@ -1385,15 +1385,15 @@ namespace DorvoZa
                         Parameters.CmdEnabled[(int)AllCommand.COLLECT_INSIGHTS_GENERAL] = false;
                     }
 
-                    if (commandReceived[(int)AllCommand.ALLOW_APPLICATIN_ONLY] == false &&
-                        Parameters.CmdEnabled[(int)AllCommand.ALLOW_APPLICATIN_ONLY] == true)
+                    if (commandReceived[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] == false &&
+                        Parameters.CmdEnabled[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] == true)
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(),
-                            "The watchdog stops " + AllCommand.ALLOW_APPLICATIN_ONLY.ToString() + " command.", "", true);
+                            "The watchdog stops " + AllCommand.DO_NOT_COLLECT_APP_DATA.ToString() + " command.", "", true);
 
                         SelectiveDc.SetDc(Parameters.ApplicationDataTagNameV, true, CTR);
 
-                        Parameters.CmdEnabled[(int)AllCommand.ALLOW_APPLICATIN_ONLY] = false;
+                        Parameters.CmdEnabled[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] = false;
                     }
                 }
             }
@@ -1826,9 +1826,9 @@ namespace DorvoZa
                 Parameters.GenerateNewUuid = "0";
                 ri.uuid = Util.GetUuid(CTR);
 
-                ri.platform = OsType.WINDOWS.ToString().ToUpper();
+                ri.platform = OsType.Windows.ToString().ToUpper();
 
-                ri.dataType = (Parameters.IsAgentlessDC == true) ? (int)DataType.AGENT_LESS : (int)DataType.AGENT;
+                ri.dataType = (Parameters.IsAgentlessDC == true) ? (int)DataType.agentlessDC : (int)DataType.agent;
 
                 CTR.ReduceCpuTime();
 

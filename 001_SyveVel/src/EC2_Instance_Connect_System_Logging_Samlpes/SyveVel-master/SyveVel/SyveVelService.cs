@@ -60,46 +60,46 @@ namespace SyveVel
                 monitorA = new MonitorA();
                 monitorA.Start();
 
-                pcProcessor = new PcBase("Processor", TagName.ProcessorPc);
+                pcProcessor = new PcBase("Processor", TagName.PROCESSOR_DATA);
                 pcProcessor.Start();
 
-                pcMemory = new PcBase("Memory", TagName.MemoryPc);
+                pcMemory = new PcBase("Memory", TagName.MEMORY_DATA);
                 pcMemory.Start();
 
-                pcPhysicalDisk = new PcBase("PhysicalDisk", TagName.PhysicalDiskPc);
+                pcPhysicalDisk = new PcBase("PhysicalDisk", TagName.PHYSICALDISK_DATA);
                 pcPhysicalDisk.Start();
 
-                pcLogicalDisk = new PcBase("LogicalDisk", TagName.LogicalDiskPc);
+                pcLogicalDisk = new PcBase("LogicalDisk", TagName.LOGICALDISK_DATA);
                 pcLogicalDisk.Start();
 
-                pcNetworkInterface = new PcBase("Network Interface", TagName.NetworkInterfacePc);
+                pcNetworkInterface = new PcBase("Network Interface", TagName.NETWORKINTERFACE_DATA);
                 pcNetworkInterface.Start();
 
-                pcSystem = new PcBase("System", TagName.SystemPc);
+                pcSystem = new PcBase("System", TagName.SYSTEM_DATA);
                 pcSystem.Start();
 
-                pcSmbServerShares = new PcBase("SMB Server Shares", TagName.SmbServerSharesPc);
+                pcSmbServerShares = new PcBase("SMB Server Shares", TagName.SMB_SERVER_SHARES_DATA);
                 pcSmbServerShares.Start();
 
-                pcMsSql = new PcMsSqlBase("MSSQL$instance:Databases", TagName.MsSqlPc);
+                pcMsSql = new PcMsSqlBase("MSSQL$instance:Databases", TagName.MS_SQL_DATABASES_DATA);
                 pcMsSql.Start();
 
                 msSqlDbIo = new MsSqlDbIo();
                 msSqlDbIo.Start();
 
-                pcHypervisorVirtualProcessor = new PcBase("Hyper-V Hypervisor Virtual Processor", TagName.HypervisorVirtualProcessorPc);
+                pcHypervisorVirtualProcessor = new PcBase("Hyper-V Hypervisor Virtual Processor", TagName.HYPERV_HYPERVISOR_VIRTUAL_PROCESSOR_DATA);
                 pcHypervisorVirtualProcessor.Start();
 
-                pcDynamicMemoryVM = new PcBase("Hyper-V Dynamic Memory VM", TagName.DynamicMemoryVMPc);
+                pcDynamicMemoryVM = new PcBase("Hyper-V Dynamic Memory VM", TagName.HYPERV_DYNAMIC_MEMORY_VM_DATA);
                 pcDynamicMemoryVM.Start();
 
-                pcVirtualStorageDevice = new PcBase("Hyper-V Virtual Storage Device", TagName.VirtualStorageDevicePc);
+                pcVirtualStorageDevice = new PcBase("Hyper-V Virtual Storage Device", TagName.HYPERV_VIRTUAL_STORAGE_DEVICE_DATA);
                 pcVirtualStorageDevice.Start();
 
-                pcVirtualNetworkAdapter = new PcBase("Hyper-V Virtual Network Adapter", TagName.VirtualNetworkAdapterPc);
+                pcVirtualNetworkAdapter = new PcBase("Hyper-V Virtual Network Adapter", TagName.HYPERV_VIRTUAL_NETWORK_ADAPTER_DATA);
                 pcVirtualNetworkAdapter.Start();
 
-                pcProcess = new PcProcess("Process", TagName.ProcessPc);
+                pcProcess = new PcProcess("Process", TagName.PROCESS_DATA);
                 pcProcess.Start();
 
                 otherInfo = new OtherInfo();

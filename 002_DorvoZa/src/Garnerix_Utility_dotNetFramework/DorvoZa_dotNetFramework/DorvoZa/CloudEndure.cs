@@ -47,13 +47,13 @@ namespace DorvoZa
         private void Main_Install()
         {
             Dictionary<string, string> newData = new Dictionary<string, string>();
-            string commonTag = TagName.AWSMFailAlert.ToString();
+            string commonTag = TagName.CLOUDENDURE_INSTALLATION_OUTPUT_DATA.ToString();
             try
             {
                 FileHelper.DeleteFile(LocalStorage.GetCloudEndureInstallationStatusFile());
                 FileHelper.DeleteFile(LocalStorage.GetCloudEndureBinFile());
 
-                string s = InstallationStatus.Starting_Installation.ToString().Replace("_", " ");
+                string s = InstallationStatus.Checking_options.ToString().Replace("_", " ");
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s + ".");
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
@@ -98,7 +98,7 @@ namespace DorvoZa
                     slack = "Failed to install " + productName + "." + Environment.NewLine;
                     slack += "Detail: " + s2;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -133,13 +133,13 @@ namespace DorvoZa
                     slack = "Failed to download the installer file." + Environment.NewLine;
                     slack += "Download link: " + url;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
 
-                s = InstallationStatus.Running_installer_file.ToString().Replace("_", " ");
+                s = InstallationStatus.Installing_agent.ToString().Replace("_", " ");
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s + ".");
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
                 
@@ -157,7 +157,7 @@ namespace DorvoZa
                     slack = "Failed to install " + productName + "." + Environment.NewLine;
                     slack += "Detail: " + stderr;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -169,7 +169,7 @@ namespace DorvoZa
                     if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                     if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -189,7 +189,7 @@ namespace DorvoZa
                     string newUrl = arrOption[1].Trim().Split('\n')[0];
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), "New download URL for " + productName + " installer is found. New URL = " + newUrl + ".");
 
-                    s = InstallationStatus.Downloading_installer_file_again.ToString().Replace("_", " ");
+                    s = InstallationStatus.Downloading_another_installer_file.ToString().Replace("_", " ");
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s + ".");
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
                     bool isDownloadedAgain = Curl.DownloadFile(newUrl, null, null, "", LocalStorage.GetCloudEndureAgentFile(), Parameters.CurlWaitingTime_FileDownload);
@@ -199,13 +199,13 @@ namespace DorvoZa
                         slack = "Failed to download the installer file with new download URL." + Environment.NewLine;
                         slack += "Download link: " + newUrl;
                         Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                         newData["data"] = slack;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
                     }
 
-                    s = InstallationStatus.Running_installer_file.ToString().Replace("_", " ");
+                    s = InstallationStatus.Installing_agent.ToString().Replace("_", " ");
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s + ".");
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
@@ -217,7 +217,7 @@ namespace DorvoZa
                         slack = "Failed to install " + productName + " with new download URL." + Environment.NewLine;
                         slack += "Detail: " + stderr;
                         Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                         newData["data"] = slack;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
@@ -229,7 +229,7 @@ namespace DorvoZa
                         if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                         if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                         Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                        MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                         newData["data"] = slack;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
@@ -242,7 +242,7 @@ namespace DorvoZa
                     if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                     if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -255,7 +255,7 @@ namespace DorvoZa
                     if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                     if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -265,7 +265,7 @@ namespace DorvoZa
                 if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                 if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_was_successful.ToString().Replace("_", " "));
+                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_success.ToString().Replace("_", " "));
                 newData["data"] = slack;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
             }
@@ -274,7 +274,7 @@ namespace DorvoZa
                 string slack = "Failed to install " + productName + "." + Environment.NewLine;
                 slack += "Detail: " + Util.GetExceptionMsg(ex);
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Installation_failed.ToString().Replace("_", " "));
+                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
                 newData["data"] = slack;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
 
@@ -284,11 +284,11 @@ namespace DorvoZa
 
         private void Main_Uninstall()
         {
-            string commonTag = TagName.AWSMFailAlert.ToString();
+            string commonTag = TagName.CLOUDENDURE_INSTALLATION_OUTPUT_DATA.ToString();
             Dictionary<string, string> newData = new Dictionary<string, string>();
             try
             {
-                string s = InstallationStatus.Copying_dist_folder.ToString().Replace("_", " ");
+                string s = InstallationStatus.Copying_agent_dist_directory.ToString().Replace("_", " ");
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
@@ -308,7 +308,7 @@ namespace DorvoZa
                     slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
                     slack += "Detail: Agent dist directory does not exist.";
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -318,13 +318,13 @@ namespace DorvoZa
                     slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
                     slack += "Detail: Copying Agent dist directory failed.";
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
 
-                s = InstallationStatus.Running_uninstaller_file.ToString().Replace("_", " ");
+                s = InstallationStatus.Uninstalling_agent.ToString().Replace("_", " ");
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
@@ -340,7 +340,7 @@ namespace DorvoZa
                     slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
                     slack += "Detail: " + stderr;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -352,7 +352,7 @@ namespace DorvoZa
                     if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                     if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -365,7 +365,7 @@ namespace DorvoZa
                     if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                     if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                    MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                     newData["data"] = slack;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
@@ -375,7 +375,7 @@ namespace DorvoZa
                 if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
                 if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_was_successful.ToString().Replace("_", " "));
+                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_success.ToString().Replace("_", " "));
                 newData["data"] = slack;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
             }
@@ -384,7 +384,7 @@ namespace DorvoZa
                 string slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
                 slack += "Detail: " + Util.GetExceptionMsg(ex);
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
-                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstallation_failed.ToString().Replace("_", " "));
+                MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
                 newData["data"] = slack;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
 
@@ -424,9 +424,9 @@ namespace DorvoZa
                 ServiceControllerStatus serviceStatus = ServiceControllerStatus.Stopped;
                 if (ServiceHelper.DoesServiceExist(AgentServiceName, out serviceStatus))
                 {
-                    return serviceStatus == ServiceControllerStatus.Running ? AllStatus.Running.ToString() : AllStatus.Stopped.ToString();
+                    return serviceStatus == ServiceControllerStatus.Running ? AllStatus.RUN.ToString() : AllStatus.STOP.ToString();
                 }
-                return AllStatus.Not_installed.ToString().Replace("_", " ");
+                return AllStatus.NOT_INSTALLED.ToString().Replace("_", " ");
             }
             catch (Exception ex)
             {

@@ -261,7 +261,7 @@ namespace SyveVel
                 GetSqlInfo(@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server", sqlInfoD);
                 if(sqlInfoD.Count == 0)
                 {
-                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus("N/A");
+                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus("N/A");
                     return new Dictionary<int, Dictionary<string, string>> ();
                 }
 
@@ -297,7 +297,7 @@ namespace SyveVel
                         if(serverInstanceConnectionStr != "") { instanceConn.Add(serverInstanceConnectionStr); }
                     }
                 }
-                if(instanceConn.Count == 0) { new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus("N/A"); }
+                if(instanceConn.Count == 0) { new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus("N/A"); }
             //  get the instances info.
             //  -------------------------
                 if(Parameters.InstallSqlServerPsModule == "1" && instanceConn.Count > 0)
@@ -830,7 +830,7 @@ namespace SyveVel
                     errorMessage    = "Advanced data. Failed to install SqlServer PowerShell module." + Environment.NewLine;
                     errorMessage    = errorMessage + "Detail: " + error;
                     Logger.WriteLine(MethodBase.GetCurrentMethod(), errorMessage.TrimEnd(), "", true);
-                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
+                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
                     return false;
                 }
                 if(result == false)
@@ -840,7 +840,7 @@ namespace SyveVel
                     if(out0 != "")  { errorMessage  = errorMessage + Environment.NewLine + "Output: " + Environment.NewLine + out0; }
                     if(error0 != "") { errorMessage = errorMessage + Environment.NewLine + "Error: " + Environment.NewLine + error0; }
                     Logger.WriteLine(MethodBase.GetCurrentMethod(), errorMessage.TrimEnd(), "", true);
-                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
+                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
                     return false;
                 }
                 if(exitCode != 0)
@@ -849,7 +849,7 @@ namespace SyveVel
                     if(out0 != "")  { errorMessage  = errorMessage + Environment.NewLine + "Output: " + Environment.NewLine + out0; }
                     if(error0 != "") { errorMessage = errorMessage + Environment.NewLine + "Error: " + Environment.NewLine + error0; }
                     Logger.WriteLine(MethodBase.GetCurrentMethod(), errorMessage.TrimEnd(), "", true);
-                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
+                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
                     return false;
                 }
                 CTR.ReduceCpuTime();
@@ -860,7 +860,7 @@ namespace SyveVel
                     if(out0 != "")  { errorMessage  = errorMessage + Environment.NewLine + "Output: " + Environment.NewLine + out0; }
                     if(error0 != "") { errorMessage = errorMessage + Environment.NewLine + "Error: " + Environment.NewLine + error0; }
                     Logger.WriteLine(MethodBase.GetCurrentMethod(), errorMessage.TrimEnd(), "", true);
-                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
+                    new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "").SetStatus(errorMessage + Environment.NewLine + "Timestamp = " + Util.GetTimestampStr(DateTime.UtcNow) + ".");
                     return false;                            
                 }
                 errorMessage  = "PowerShell module installation was successful.";
@@ -868,7 +868,7 @@ namespace SyveVel
                 if(error0 != "") { errorMessage = errorMessage + Environment.NewLine + "Error: " + Environment.NewLine + error0; }
                 Logger.WriteLine(MethodBase.GetCurrentMethod(), errorMessage.TrimEnd(), "", true);
                 
-                ThirdPartyStatus    status          = new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "");
+                ThirdPartyStatus    status          = new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "");
                 string              prevStatusTemp  = status.GetStatus();
                 if(prevStatusTemp.StartsWith("Advanced data. Failed to install SqlServer PowerShell module") == true) { status.SetStatus(""); }
 
@@ -913,7 +913,7 @@ namespace SyveVel
             //  check the result.
             //  -----------------------------
                 string              errorMessage        = "";
-                ThirdPartyStatus    status              = new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.mssql.ToString(), "");
+                ThirdPartyStatus    status              = new ThirdPartyStatus(JsonKey.ebroot.ToString(), JsonKey.msSql.ToString(), "");
                 if(error != "")
                 {
                     errorMessage    = "Advanced data. Failed to get SQL info from PowerShell module." + Environment.NewLine;
