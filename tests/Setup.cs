@@ -15,6 +15,8 @@ namespace Tests
         static Setup()
         {
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+            // As the installer does: curl.exe in the install folder is the system curl.
+            File.Copy("/usr/bin/curl", Path.Combine(Utility.LocalStorage.GetInstallFolder(), "curl.exe"), true);
         }
 
         public static string InstallFolder

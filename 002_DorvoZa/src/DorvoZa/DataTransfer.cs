@@ -11,7 +11,7 @@ namespace DorvoZa
 {
     internal class DataTransfer : ThreadBase
     {
-        int sleepTime;
+        int sleepTime = (int)Parameters.WatchdogConsecutiveDataSendInterval.TotalSeconds;
         protected override void Run()
         {
             DateTime now = default(DateTime), lastCheckTime = default(DateTime), lastWatchdogCheckTime = default(DateTime);

@@ -413,7 +413,7 @@ namespace Utility
 				if (Parameters.CustomerKey == "")
 				{
 					Logger.WriteLine(MethodBase.GetCurrentMethod(), "Customer key is empty. Please reinstall Garnerix Agent.", "", true);
-					return true;
+					return false;
 				}
 
 				string curlExePath = LocalStorage.GetCurlEXE();
