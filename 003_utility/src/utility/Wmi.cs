@@ -2211,9 +2211,9 @@ namespace Utility
                 query_runner.queryType = QueryType.hypervStorageReadWriteCount;
                 using (ManagementObjectCollection resultCollection = query_runner.Run (30000, false))
                 {
-                    if (resultCollection == null)
+                    if (resultCollection == null || resultCollection.Count == 0)
                     {
-                        return true;
+                        return false;
                     }
                     foreach (ManagementObject result in resultCollection)
                     {
