@@ -225,8 +225,8 @@ namespace Utility
                 Dictionary<string, string> instanceNameD = RegistryHelper.GetMsSqlInstanceAndClusterName();
                 foreach (string instanceName in instanceNameD.Keys) {
                     englishCategoryName = "";
-                    if (instanceName == "MSSQLSERVER")
-                        englishCategoryName = "SQLServer:Databases";
+                    if (instanceName.ToUpperInvariant() == "MSSQLSERVER")
+                        englishCategoryName = "SQLServer:" + subCategoryName;
                     else
                         englishCategoryName = "MSSQL$" + instanceName + ":" + subCategoryName;
                     string localizedCategoryName = PerformanceDataHelper.GetLocalizedName(englishCategoryName, "");

@@ -123,7 +123,7 @@ namespace SyveVel
                                 if (data.Length > 5000000L)
                                 {
                                     Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too big data. Size = " + data.Length.ToString() + ".", "", true);
-                                    return;
+                                    break;
                                 }
                             }
                         }

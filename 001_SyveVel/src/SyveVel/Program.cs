@@ -1,0 +1,16 @@
+using System.ServiceProcess;
+
+
+namespace SyveVel
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase.Run(new ServiceBase[] { new SyveVelService() });
+        }
+    }
+}
