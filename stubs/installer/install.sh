@@ -6,7 +6,7 @@
 # DorvoZa (and the product's Uninstall key) in Mono's registry for the Service Control Manager stand-in.
 #   usage: bash stubs/installer/install.sh PROGRAM_FILES_X86=/opt/pfx86 CUSTOMERKEY=... SERVER_DOMAIN_NAME=localhost ...
 # The services get ProgramFiles(x86), PATH with the stand-in programs of stubs/windows and stubs/mssql first,
-# and MONO_IOMAP, WMI_REPOSITORY, IIS_APPLICATIONHOST_CONFIG, WINDOWS_STUB_DATA, MSSQL_STUB_DATA and
+# MONO_IOMAP=all (the code's paths with backslashes), and WMI_REPOSITORY, IIS_APPLICATIONHOST_CONFIG, WINDOWS_STUB_DATA, MSSQL_STUB_DATA and
 # ORACLE_STUB_DATA as they are in this script's environment (the registry's Environment value of each service).
 set -euo pipefail
 here=$(cd "$(dirname "$0")/../.." && pwd)
@@ -42,8 +42,8 @@ ln -sf "$(command -v curl)" "$install_dir/curl.exe"
 } > "$root_dir/VERSION/Property.xml"
 
 env_list="\"ProgramFiles(x86)=${prop[PROGRAM_FILES_X86]}\", "
-env_list+="\"PATH=$here/stubs/windows:$here/stubs/mssql:$PATH\", "
-for var in MONO_IOMAP WMI_REPOSITORY IIS_APPLICATIONHOST_CONFIG WINDOWS_STUB_DATA MSSQL_STUB_DATA ORACLE_STUB_DATA; do
+env_list+="\"PATH=$here/stubs/windows:$here/stubs/mssql:$PATH\", \"MONO_IOMAP=all\", "
+for var in WMI_REPOSITORY IIS_APPLICATIONHOST_CONFIG WINDOWS_STUB_DATA MSSQL_STUB_DATA ORACLE_STUB_DATA; do
   value=$(printenv "$var" || true)
   [ -n "$value" ] && env_list+="\"$var=${value//\"/\\\"}\", "
 done
