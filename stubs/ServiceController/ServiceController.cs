@@ -77,7 +77,7 @@ namespace Utility
                 // As the mono-service script does, but through bash, which keeps ProgramFiles(x86) in the environment.
                 string monoService = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "mono-service.exe");
                 ProcessStartInfo psi = new ProcessStartInfo("bash", "-c 'exec mono \"$0\" \"$@\" </dev/null >/dev/null 2>&1 &' \"" + monoService
-                    + "\" \"-l:" + LockFile + "\" -n:" + ServiceName + " \"-d:" + Path.GetDirectoryName(image) + "\" \"" + image + "\"");
+                    + "\" \"-l:" + LockFile + "\" \"-n:" + ServiceName + "\" \"-d:" + Path.GetDirectoryName(image) + "\" \"" + image + "\"");
                 psi.UseShellExecute = false;
                 foreach (string item in (key.GetValue("Environment") as string[]) ?? new string[0])
                 {

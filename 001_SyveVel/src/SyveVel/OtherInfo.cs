@@ -1112,7 +1112,7 @@ namespace SyveVel
                             CTR.ReduceCpuTime();
                             if (match.Success)
                             {
-                                string[] tempTokens = Regex.Split(assemblyName = match.Groups[1].Value, "\\.");
+                                string[] tempTokens = Regex.Split(match.Groups[1].Value, "\\.");
                                 if (tempTokens.Length >= 2)
                                 {
                                     assemblyName = tempTokens[0];
@@ -1919,17 +1919,19 @@ namespace SyveVel
                         validName.Clear();
                         num = GetValidField(line, Parameters.iisLogFieldDic, ref validIdx, ref validName, CTR);
                         dateIdx = validName.FindIndex(x => x == "date");
-                        timeIdx = validName.FindIndex(x => x == "time");
                         if (dateIdx >= 0)
                         {
+                            validName.RemoveAt(dateIdx);
+                            dateIdx = validIdx[dateIdx];
                             validIdx.Remove(dateIdx);
-                            validName.Remove("date");
                         }
 
+                        timeIdx = validName.FindIndex(x => x == "time");
                         if (timeIdx >= 0)
                         {
+                            validName.RemoveAt(timeIdx);
+                            timeIdx = validIdx[timeIdx];
                             validIdx.Remove(timeIdx);
-                            validName.Remove("time");
                         }
                         CTR.ReduceCpuTime();
                         break;
@@ -1956,17 +1958,19 @@ namespace SyveVel
                                 validName.Clear();
                                 num = GetValidField(line, Parameters.iisLogFieldDic, ref validIdx, ref validName, CTR);
                                 dateIdx = validName.FindIndex(x => x == "date");
-                                timeIdx = validName.FindIndex(x => x == "time");
                                 if (dateIdx >= 0)
                                 {
+                                    validName.RemoveAt(dateIdx);
+                                    dateIdx = validIdx[dateIdx];
                                     validIdx.Remove(dateIdx);
-                                    validName.Remove("date");
                                 }
 
+                                timeIdx = validName.FindIndex(x => x == "time");
                                 if (timeIdx >= 0)
                                 {
+                                    validName.RemoveAt(timeIdx);
+                                    timeIdx = validIdx[timeIdx];
                                     validIdx.Remove(timeIdx);
-                                    validName.Remove("time");
                                 }
                                 CTR.ReduceCpuTime();
                             }

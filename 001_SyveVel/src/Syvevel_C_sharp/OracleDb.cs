@@ -102,7 +102,7 @@ namespace SyveVel
                             GetInfoFromInitFile(info, CTR);
 
                             // Reports are not run for home keys starting with "KEY_OraGI".
-                            if (!info.home_key.StartsWith("KEY_OraGI"))
+                            if (!info.home_key.StartsWith("KEY_OraGI", StringComparison.OrdinalIgnoreCase))
                             {
                                 foreach (DataPerDb per in info.dataPerDbL)
                                 {

@@ -97,8 +97,8 @@ namespace DorvoZa
         {
             string installLogFileContents = "";
 
-            string tmpLogTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
-            string outputTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
+            string tmpLogTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
+            string outputTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
                 JsonKey.dma.ToString(),
@@ -295,8 +295,8 @@ namespace DorvoZa
 
         void Main_Uninstall()
         {
-            string tmpLogTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
-            string outputTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
+            string tmpLogTag = TagName.DMA_INSTALLATION_OUTPUT_DATA.ToString();
+            string outputTag = TagName.DMA_INSTALLATION_LOG_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
                 JsonKey.dma.ToString(),
@@ -377,11 +377,11 @@ namespace DorvoZa
 
         void Main_RunAssessment()
         {
-            string tmpLogTag = TagName.DMA_ASSESSMENT_REPORT_DATA.ToString();
+            string tmpLogTag = TagName.DMA_ASSESSMENT_OUTPUT_DATA.ToString();
 
             ThirdPartyStatus thirdPartyStatus = new ThirdPartyStatus(
                 JsonKey.dma.ToString(),
-                JsonKey.dma.ToString(),
+                JsonKey.assessmentStatus.ToString(),
                 ""
                 );
 
@@ -836,7 +836,7 @@ namespace DorvoZa
                         reportItem["target_platform"] = targetPlatform;
                         reportItem["data"] = MultipleFileAccess.ReadAllText(LocalStorage.GetDmaAssessmentReportFile());
                         FileDbHelper.Record("",
-                            reportItem, TagName.DMA_ASSESSMENT_OUTPUT_DATA.ToString(), DateTime.UtcNow, null, Parameters.CTR);
+                            reportItem, TagName.DMA_ASSESSMENT_REPORT_DATA.ToString(), DateTime.UtcNow, null, Parameters.CTR);
                     }
                 }
 

@@ -120,6 +120,10 @@ namespace Utility
         public static bool IsDebugMsi = false;
         public static bool IsAgentlessDC = false;
         public static bool BackupScratchData = false;
+        /// <summary>The domain of the CloudEndure (AWS replication) installer's S3 address (install property cloudendure_s3_domain).</summary>
+        public static string CloudEndureS3Domain = "amazonaws.com";
+        /// <summary>The address of the cloud's instance metadata service that CloudInfo asks (install property cloud_metadata_address).</summary>
+        public static string CloudMetadataAddress = "169.254.169.254";
 
         public static string GetRegisterURL(string domain) { return "https://" + domain + "/api/register"; }
         public static string GetUploadURL(string domain) { return "https://" + domain + "/api/upload"; }
@@ -253,6 +257,8 @@ namespace Utility
                 InstallSqlServerPsModule = get("install_sql_server_ps_module", InstallSqlServerPsModule);
                 Version = get("version", Version);
                 ProductCode = get("product_code", ProductCode);
+                CloudEndureS3Domain = get("cloudendure_s3_domain", CloudEndureS3Domain);
+                CloudMetadataAddress = get("cloud_metadata_address", CloudMetadataAddress);
                 IsDebugMsi = get("is_debug_msi", "0") == "1";
                 IsAgentlessDC = get("is_agentless_dc", "0") == "1";
                 string errorMsg = "";

@@ -77,7 +77,7 @@ namespace Utility
         public static string GetServerInstanceConnectionStr(string instanceName, string clusterName)
         {
             string server = string.IsNullOrEmpty(clusterName) ? GetHostName() : clusterName;
-            return instanceName == "MSSQLSERVER" ? server : server + "\\" + instanceName;
+            return string.Equals(instanceName, "MSSQLSERVER", StringComparison.OrdinalIgnoreCase) ? server : server + "\\" + instanceName;
         }
 
         public static string GetList(List<string> list, string separator, CpuTimeReduction CTR)

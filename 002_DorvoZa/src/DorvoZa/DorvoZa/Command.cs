@@ -1035,6 +1035,36 @@ namespace DorvoZa
 
                                                                     riverMeadow.AgentUninstall();
                                                                 }
+                                                                else if (s == AllCommand.INSTALL_DMA.ToString())
+                                                                {
+                                                                    Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                        "The watchdog received " + s + " command.", "", true);
+
+                                                                    dma.Install();
+                                                                }
+                                                                else if (s == AllCommand.UNINSTALL_DMA.ToString())
+                                                                {
+                                                                    Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                        "The watchdog received " + s + " command.", "", true);
+
+                                                                    dma.Uninstall();
+                                                                }
+                                                                else if (s == AllCommand.RUN_DMA_ASSESSMENT.ToString())
+                                                                {
+                                                                    Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                        "The watchdog received " + s + " command.", "", true);
+
+                                                                    if (commandOption == "")
+                                                                    {
+                                                                        Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                            "commandOption is missing.", "", true);
+                                                                    }
+                                                                    else
+                                                                    {
+                                                                        dma.option = commandOption;
+                                                                        dma.RunAssessment();
+                                                                    }
+                                                                }
                                                                 else
                                                                 {
                                                                     CTR.ReduceCpuTime();
@@ -1172,6 +1202,34 @@ namespace DorvoZa
                                                                                 SelectiveDc.SetDc(Parameters.ApplicationDataTagNameV, false, CTR);
 
                                                                                 Parameters.CmdEnabled[(int)AllCommand.DO_NOT_COLLECT_APP_DATA] = true;
+                                                                            }
+                                                                        }
+                                                                        else if (s == AllCommand.COLLECT_SOFTWARE.ToString())
+                                                                        {
+                                                                            commandReceived[(int)AllCommand.COLLECT_SOFTWARE] = true;
+
+                                                                            if (Parameters.CmdEnabled[(int)AllCommand.COLLECT_SOFTWARE] == false)
+                                                                            {
+                                                                                Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                                    "The watchdog received " + s + " command.", "", true);
+
+                                                                                SelectiveDc.SetDc(new List<TagName> { TagName.INSTALLED_PROGRAMS_DATA, TagName.HOTFIX }, true, CTR);
+
+                                                                                Parameters.CmdEnabled[(int)AllCommand.COLLECT_SOFTWARE] = true;
+                                                                            }
+                                                                        }
+                                                                        else if (s == AllCommand.COLLECT_PROCESS.ToString())
+                                                                        {
+                                                                            commandReceived[(int)AllCommand.COLLECT_PROCESS] = true;
+
+                                                                            if (Parameters.CmdEnabled[(int)AllCommand.COLLECT_PROCESS] == false)
+                                                                            {
+                                                                                Logger.WriteLine(MethodBase.GetCurrentMethod(),
+                                                                                    "The watchdog received " + s + " command.", "", true);
+
+                                                                                SelectiveDc.SetDc(new List<TagName> { TagName.PROCESS_DATA }, true, CTR);
+
+                                                                                Parameters.CmdEnabled[(int)AllCommand.COLLECT_PROCESS] = true;
                                                                             }
                                                                         }
                                                                         else

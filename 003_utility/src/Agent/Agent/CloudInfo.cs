@@ -148,7 +148,7 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://169.254.169.254/latest";
+                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/latest";
                 string authToken = Curl.GetMetadata(headerUrl + "/meta-data/instance-id");
                 string curlToken = "";
                 // Since AWS will use V2 by default, we need to verify if the instance required V1.
@@ -221,7 +221,7 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://169.254.169.254/computeMetadata/v1";
+                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/computeMetadata/v1";
                 string header = "-H \"Metadata-Flavor: Google\"";
                 string recursive = "?alt=text " + header;
                 string authToken = Curl.GetMetadata(headerUrl + "/instance/id" + recursive);
@@ -260,7 +260,7 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://169.254.169.254/metadata/instance";
+                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/metadata/instance";
                 string recursive = "?api-version=2017-12-01&format=text -H Metadata:true";
                 string recursiveOtherInfo = "?api-version=2017-12-01&format=json -H Metadata:true";
                 string authToken = Curl.GetMetadata(headerUrl + "/compute/vmId" + recursive);

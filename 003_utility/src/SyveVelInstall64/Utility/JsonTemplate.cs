@@ -139,7 +139,8 @@ namespace Utility
                     jsonTemplate[val.ToString()] = false;
                 }
 
-                if (allCommand == AllCommand.COLLECT_MEMORY_DATA_ONLY)
+                if (allCommand == AllCommand.COLLECT_MEMORY_DATA_ONLY
+                    || allCommand == AllCommand.COLLECT_SYSTEM_INFO_GENERAL || allCommand == AllCommand.COLLECT_SYSTEM_INFO_CONSECUTIVELY)
                 {
                     jsonTemplate[TagName.MEMORY_DATA.ToString()] = true;
                     foreach (TagName val in Parameters.BasicDataTagNameV)
@@ -149,7 +150,8 @@ namespace Utility
 
                     return jsonTemplate;
                 }
-                else if (allCommand == AllCommand.COLLECT_APP_DATA_ONLY)
+                else if (allCommand == AllCommand.COLLECT_APP_DATA_ONLY
+                    || allCommand == AllCommand.COLLECT_APPLICATION_INFO_GENERAL || allCommand == AllCommand.COLLECT_APPLICATION_INFO_CONSECUTIVELY)
                 {
                     foreach (TagName val in Parameters.ApplicationDataTagNameV)
                     {
@@ -183,7 +185,7 @@ namespace Utility
                 }
 
                 CTR.ReduceCpuTime();
-                if (allCommand == AllCommand.COLLECT_DEFAULT_DATA)
+                if (allCommand == AllCommand.COLLECT_DEFAULT_DATA || allCommand == AllCommand.COLLECT_INSIGHTS_GENERAL)
                 {
                     return GetDefaultSelectiveDcJson(CTR);
                 }

@@ -124,8 +124,8 @@ namespace DorvoZa
                     if (osVersion[0] < 6 || osVersion[0] == 6 && osVersion[1] == 0) isNewOs = false;
                 }
                 string url = "https://aws-application-migration-service-";
-                if (isNewOs) url = url + region + ".s3." + region + ".amazonaws.com/latest/windows/AwsReplicationWindowsInstaller.exe";
-                else url = url + region + ".s3.amazonaws.com/latest/windows_legacy/AwsReplicationWindowsLegacyInstaller.exe";
+                if (isNewOs) url = url + region + ".s3." + region + "." + Parameters.CloudEndureS3Domain + "/latest/windows/AwsReplicationWindowsInstaller.exe";
+                else url = url + region + ".s3." + Parameters.CloudEndureS3Domain + "/latest/windows_legacy/AwsReplicationWindowsLegacyInstaller.exe";
                 bool isDownloaded = Curl.DownloadFile(url, null, null, "", LocalStorage.GetCloudEndureAgentFile(), Parameters.CurlWaitingTime_FileDownload);
                 Parameters.CTR.ReduceCpuTime();
                 if (!isDownloaded)
@@ -186,7 +186,7 @@ namespace DorvoZa
                 Parameters.CTR.ReduceCpuTime();
                 if (arrOption.Length >= 2)
                 {
-                    string newUrl = arrOption[1].Trim().Split('\n')[0];
+                    string newUrl = arrOption[1].Trim().Split('\n')[0].Trim();
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), "New download URL for " + productName + " installer is found. New URL = " + newUrl + ".");
 
                     s = InstallationStatus.Downloading_another_installer_file.ToString().Replace("_", " ");

@@ -73,12 +73,13 @@ namespace SyveVel
                         previousTime_checkMonitor = currTime;
                     }
                     bool    selectiveCheck  = SelectiveDc.GetStatus(tagName, out hasSelectiveChanged, out isSelected);                                       
-                    if (hasSelectiveChanged == true)    { Initialize(); SetPreviousTimes(currTime); }
-                    if (selectiveCheck == true && previousTime_record + Parameters.AgentMsSqlInfoInterval  <= currTime)
+                    bool    infoCheck       = SelectiveDc.GetStatus(TagName.MS_SQL_INFO_DATA, out bool infoChanged, out isSelected);
+                    if (hasSelectiveChanged == true || infoChanged == true)    { Initialize(); SetPreviousTimes(currTime); }
+                    if ((selectiveCheck == true || infoCheck == true) && previousTime_record + Parameters.AgentMsSqlInfoInterval  <= currTime)
                     {
                         if (firstTime == true) { Logger.WriteLine(MethodBase.GetCurrentMethod(), "Start with MS_SQL_INFO_DATA and MS_SQL_INFO_V2_DATA.", "", true); }
-                        RecordMsSqlInfo(TagName.MS_SQL_INFO_DATA.ToString(), currTime, previousTime_record, CTR);
-                        RecordMsSqlInfoV2(TagName.MS_SQL_INFO_V2_DATA.ToString(), currTime, previousTime_record, CTR);
+                        if (infoCheck == true)      { RecordMsSqlInfo(TagName.MS_SQL_INFO_DATA.ToString(), currTime, previousTime_record, CTR); }
+                        if (selectiveCheck == true) { RecordMsSqlInfoV2(TagName.MS_SQL_INFO_V2_DATA.ToString(), currTime, previousTime_record, CTR); }
                         if (firstTime == true) { Logger.WriteLine(MethodBase.GetCurrentMethod(), "Done with MS_SQL_INFO_DATA and MS_SQL_INFO_V2_DATA.", "", true); firstTime = false; }
                         previousTime_record = currTime;
                     }
@@ -396,7 +397,7 @@ namespace SyveVel
                                 info.edition                  = edition;
                                 info.edition_type             = r.GetValue("EditionType", "").ToString();
                                 info.version                  = r.GetValue("Version", "").ToString();
-                                info.patch_level              = r.GetValue("patch_level", "").ToString();
+                                info.patch_level              = r.GetValue("PatchLevel", "").ToString();
                                 info.service_pack             = r.GetValue("SP", "").ToString();
                                 info.sql_bin_root             = r.GetValue("SQLBinRoot", "").ToString();
                                 info.feature_list             = r.GetValue("FeatureList", "").ToString();
@@ -944,7 +945,7 @@ namespace SyveVel
                 }
                 CTR.ReduceCpuTime();
                 
-                Dictionary<string, MsSqlInfo>    nameD    = new Dictionary<string, MsSqlInfo> ();
+                Dictionary<string, MsSqlInfo>    nameD    = new Dictionary<string, MsSqlInfo> (StringComparer.OrdinalIgnoreCase);
                 foreach(MsSqlInfo info in sqlInfoD.Values)
                 {
                     CTR.ReduceCpuTime();
