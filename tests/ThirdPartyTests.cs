@@ -76,7 +76,7 @@ namespace Tests
                 ServiceHelper.StopService(s);
                 Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\" + s, false);
             }
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey, true))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey))
             {
                 foreach (string name in key.GetSubKeyNames())
                 {

@@ -13,22 +13,26 @@ namespace Utility
     {
         private static Dictionary<string, uint> englishNameIdDic;
         private static Dictionary<uint, string> localizedIdNameDic;
+        private static readonly object loadLock = new object();
 
         public static string GetLocalizedName(string englishName, string englishCategoryName)
         {
             try
             {
-                if (englishNameIdDic == null)
+                lock (loadLock)
                 {
-                    englishNameIdDic = RegistryHelper.GetEnglishPcNameIdDic(Parameters.CTR_NoSleep);
-                    localizedIdNameDic = new Dictionary<uint, string>();
-                    string[] counters = Registry.GetValue(
-                        @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Perflib\CurrentLanguage",
-                        "Counter", null) as string[] ?? new string[0];
-                    for (int i = 0; i + 1 < counters.Length; i += 2)
+                    if (englishNameIdDic == null)
                     {
-                        uint id;
-                        if (uint.TryParse(counters[i], out id)) localizedIdNameDic[id] = counters[i + 1];
+                        englishNameIdDic = RegistryHelper.GetEnglishPcNameIdDic(Parameters.CTR_NoSleep);
+                        localizedIdNameDic = new Dictionary<uint, string>();
+                        string[] counters = Registry.GetValue(
+                            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Perflib\CurrentLanguage",
+                            "Counter", null) as string[] ?? new string[0];
+                        for (int i = 0; i + 1 < counters.Length; i += 2)
+                        {
+                            uint id;
+                            if (uint.TryParse(counters[i], out id)) localizedIdNameDic[id] = counters[i + 1];
+                        }
                     }
                 }
                 uint index;
