@@ -15,6 +15,8 @@ namespace Tests
         static Setup()
         {
             Environment.SetEnvironmentVariable("ProgramFiles(x86)", ProgramFiles);
+            // No test asks the cloud metadata address the code names: a closed port of this machine stands there.
+            Utility.Parameters.CloudMetadataAddress = "127.0.0.1:9";
             // As the installer does: curl.exe in the install folder is the system curl.
             File.Copy("/usr/bin/curl", Path.Combine(Utility.LocalStorage.GetInstallFolder(), "curl.exe"), true);
         }

@@ -67,10 +67,10 @@ namespace Utility
         {
             try
             {
-                Logger.WriteLine(MethodBase.GetCurrentMethod(), "Starting the service, " + serviceName + ". Caller = " + caller + ".", "", true);
                 using (ServiceController sc = new ServiceController(serviceName))
                 {
                     if (sc.Status == ServiceControllerStatus.Running) return true;
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Starting the service, " + serviceName + ". Caller = " + caller + ".", "", true);
                     sc.Start();
                     sc.WaitForStatus(ServiceControllerStatus.Running, WaitingTime);
                     return true;
