@@ -106,7 +106,3 @@ namespace Utility
         }
     }
 }
-
-namespace Utility.ModelObjects
-{
-}
