@@ -16,11 +16,11 @@ parses, and keeping every request it received. Python 3 standard library only; s
                         (<data>/upload_error present -> an error body, so the agent keeps its DATA files)
   POST /api/download    filename -> downloads/<filename>;  GET /api/download/<name> or GET /<path> ->
                         downloads/<path> or downloads/<basename> (the -L GET downloads, e.g. the S3 URL)
-  POST /api/connections -> connections.txt less blank/'#' lines: one "host:port" a line (consumer missing)
+  POST /api/connections -> connections.txt less blank/'#' lines: one "host:port" a line (read by ScanConnection)
   POST /api/status      file=Status.xml -> built from commands.json at each request, e.g.
         <?xml version="1.0" encoding="UTF-8"?>
         <syveVelResponse>
-          <commandList value="SCAN_CONNECTION, CHANGE_WATCHDOG_STATUS_SEND_INTERVAL=5"/>
+          <commandList value="SCAN_CONNECTION, SET_WATCHDOG_STATUS_SEND_INTERVAL=5"/>
           <oneTimeCommandList value="UPGRADE=syveVel.msi" seq="0"/>
           <commandOption>{"SWITCH_PRODUCT": {"productType": "ASSESS", ...}}</commandOption>
           <cloudEndureInstallationOptions>--region us-east-1 ...</cloudEndureInstallationOptions>
