@@ -180,6 +180,16 @@ namespace Tests
             Assert.Single(rows, r => File.ReadAllText(Scratch(r.Key)) == r.Value && !data.Contains("<" + r.Key + ">"));
         }
 
+        [Fact]
+        public void ACompressionUnderTheNameOfAnEarlierOneReplacesIt()
+        {
+            FileDbHelper.CompressToFile("<old/>", "data_1", LocalStorage.GetDataFolder(), Parameters.CTR_NoSleep);
+            string file = FileDbHelper.CompressToFile("<new/>", "data_1", LocalStorage.GetDataFolder(), Parameters.CTR_NoSleep);
+            Assert.Equal(Path.Combine(LocalStorage.GetDataFolder(), "data_1"), file);
+            Assert.Equal("<new/>", Data());
+            Assert.Empty(Directory.GetFiles(LocalStorage.GetDataFolder(), "*_not_done"));
+        }
+
         [Theory]
         [InlineData("Processor", "% Processor Time", "percent_processor_time")]
         [InlineData("Network Interface", "Bytes Received/sec", "bytes_received_per_sec")]

@@ -63,7 +63,7 @@ namespace Tests
           'root\\CIMV2\\Security\\MicrosoftVolumeEncryption': { 'Win32_EncryptableVolume': [
               { 'DriveLetter': 'C:', 'ProtectionStatus': 1, 'EncryptionMethod': 6 }, { 'DriveLetter': 'D:', 'ProtectionStatus': 0, 'EncryptionMethod': 0 } ] },
           'root\\MSCluster': { 'MSCluster_Resource': [
-              { 'Name': 'Cluster IP Address', 'OwnerNode': 'WIN-HV01', 'PrivateProperties': { 'Address': '10.0.0.50' } },
+              { 'Name': 'Cluster IP Address', 'OwnerNode': 'WIN-HV01', 'PrivateProperties': { 'Address': '10.0.0.50', 'LeaseObtainedTime': null } },
               { 'Name': 'Cluster Name', 'OwnerNode': 'WIN-HV02' } ] },
           'root\\WMI': { 'MSiSCSIInitiator_SessionClass': [
               { 'TargetName': 'iqn.1991-05.com.microsoft:san01-vms', 'Devices': [ { 'DeviceNumber': 1, 'PartitionNumber': 0 } ] },
@@ -230,7 +230,7 @@ namespace Tests
                 @"D:\~\\?\Volume{5f6a7b8c-0000-0000-0000-100000000000}\~ReFS~VMs~False~False~1099511627776~549755813888",
                 "3.5.30729.4926|4.8.03761",
                 "web01~2~" + Vm1 + "|sql01~1~" + Vm2,
-                "Cluster IP Address~WIN-HV01~Address=10.0.0.50|Cluster Name~WIN-HV02",
+                "Cluster IP Address~WIN-HV01~Address=10.0.0.50~LeaseObtainedTime=|Cluster Name~WIN-HV02",
                 "iqn.1991-05.com.microsoft:san01-vms~1~0~D:|iqn.1991-05.com.microsoft:san01-backup~",
                 "7XK2Q53~DELL   - 1072009" }, other.Take(9));
             Assert.Equal(("65536", "44454C4C-4200-1035-5280-32314B4FC0B4"), (other[11], other[12]));

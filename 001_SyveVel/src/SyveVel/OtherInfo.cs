@@ -768,7 +768,7 @@ namespace SyveVel
                 systemInfo["cpuid4"] = cpuid4;
 
                 systemInfo["processor_brand_string"] = CpuID.GetProcessorBrandString(CTR);
-                systemInfo["utc_offset"] = DateTime.Now.ToString("zz");
+                systemInfo["utc_offset"] = DateTime.Now.ToString(TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).Minutes == 0 ? "zz" : "zzz");
                 systemInfo["agent_version"] = Parameters.Version;
 
                 CTR.ReduceCpuTime();
@@ -851,6 +851,7 @@ namespace SyveVel
             try
             {
                 CTR.ReduceCpuTime();
+                HashSet<string> recordedMacs = new HashSet<string>();
                 try
                 {
                     NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
@@ -966,11 +967,13 @@ namespace SyveVel
                         CTR.ReduceCpuTime();
 
                         FileDbHelper.Record("", info, tagName, currTime, prevTime, CTR);
+                        recordedMacs.Add(info["mac"]);
                     }
                     return;
                 }
                 catch (Exception e)
                 {
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), Util.GetExceptionMsg(e));
                     if (e.GetType() == typeof(ThreadInterruptedException))
                         throw new ThreadInterruptedException();
                 }
@@ -978,6 +981,8 @@ namespace SyveVel
                 foreach (var networkInterface in Wmi.GetNicInfo(new ManagementScope(), CTR).Values)
                 {
                     CTR.ReduceCpuTime();
+                    string mac;
+                    if (networkInterface.TryGetValue("mac", out mac) && recordedMacs.Contains(mac)) continue; // recorded above
                     FileDbHelper.Record("", networkInterface, tagName, currTime, prevTime, CTR);
                 }
             }

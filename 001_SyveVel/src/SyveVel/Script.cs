@@ -45,7 +45,8 @@ namespace SyveVel
         /// <summary>
         /// Installs the SqlServer PowerShell module for all users (with the NuGet provider it needs) unless it is
         /// there, and loads it. Run as powershell.exe -Command "installPsModule", or with a proxy as
-        /// -Command "&amp; {installPsModule} 'proxy:port' ['user' 'password']" (MsSql.InstallPsModule).
+        /// -Command "&amp; {installPsModule} 'proxy:port' ['user']", the user's password in the environment variable
+        /// PROXY_PASSWORD (MsSql.InstallPsModule).
         /// Prints "Installation was successful." when the module loads; otherwise the reason on standard error, exit code 1.
         /// </summary>
         public const string installPsModule =
@@ -55,7 +56,7 @@ namespace SyveVel
                 "$p = @{}; " +
                 "if ($args.Count -ge 1 -and $args[0]) { " +
                     "$proxy = [string]$args[0]; if ($proxy -notmatch '^[a-zA-Z]+://') { $proxy = 'http://' + $proxy }; $p['Proxy'] = $proxy; " +
-                    "if ($args.Count -ge 3) { $p['ProxyCredential'] = New-Object System.Management.Automation.PSCredential([string]$args[1], (ConvertTo-SecureString ([string]$args[2]) -AsPlainText -Force)) } " +
+                    "if ($args.Count -ge 2) { $p['ProxyCredential'] = New-Object System.Management.Automation.PSCredential([string]$args[1], (ConvertTo-SecureString ([string]$env:PROXY_PASSWORD) -AsPlainText -Force)) } " +
                 "}; " +
                 "if (-not (Get-Module -ListAvailable -Name SqlServer)) { " +
                     "if (-not (Get-PackageProvider -ListAvailable -Name NuGet -ErrorAction SilentlyContinue | Where-Object { $_.Version -ge [version]'2.8.5.201' })) { " +

@@ -54,8 +54,8 @@ namespace SyveVel
 
                     if ((lastUpdatedSelectiveDc + Parameters.AgentUpdateSelectiveDcInterval) <= now)
                     {
-                        SelectiveDc.Load(false, CTR);
                         lastUpdatedSelectiveDc = now;
+                        SelectiveDc.Load(false, CTR);
                     }
 
                     Thread.Sleep(Parameters.SleepTime1m);

@@ -96,7 +96,10 @@ namespace DorvoZa
                 {
                     string fileName = string.Format("{0}_{1}", "log", Util.GetUnixMilliSec(DateTime.UtcNow));
 
-                    FileDbHelper.CompressToFile(log, fileName, LocalStorage.GetDataFolder(), CTR);
+                    if (FileDbHelper.CompressToFile(log, fileName, LocalStorage.GetDataFolder(), CTR) == "")
+                    {
+                        MultipleFileAccess.AppendText(LocalStorage.GetLogFile(), log.TrimEnd()); // Put back what was not compiled
+                    }
 
                     // for debug
                     if (Parameters.IsDebugMsi)
@@ -120,7 +123,10 @@ namespace DorvoZa
                     {
                         string fileName = string.Format("{0}_{1}", "log", Util.GetUnixMilliSec(DateTime.UtcNow));
 
-                        FileDbHelper.CompressToFile(log, fileName, LocalStorage.GetDataFolder(), CTR);
+                        if (FileDbHelper.CompressToFile(log, fileName, LocalStorage.GetDataFolder(), CTR) == "")
+                        {
+                            MultipleFileAccess.AppendText(LocalStorage.GetLinuxLogFile(), log.TrimEnd()); // Put back what was not compiled
+                        }
 
                         // for debug
                         if (Parameters.IsDebugMsi)

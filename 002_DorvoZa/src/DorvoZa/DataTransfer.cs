@@ -233,6 +233,10 @@ namespace DorvoZa
                             }
                         }
                     }
+                    else
+                    {
+                        MultipleFileAccess.AppendText(logFile, log.TrimEnd()); // Put back what was not compressed
+                    }
                 }
             }
             catch (Exception ex)

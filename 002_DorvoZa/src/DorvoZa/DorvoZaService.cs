@@ -104,6 +104,12 @@ namespace DorvoZa
             base.OnStop();
         }
 
+        protected override void OnShutdown()
+        {
+            OnStop();
+            base.OnShutdown();
+        }
+
         internal static bool IsMonitorThreadRunning()
         {
             return monitorW != null && monitorW.IsThreadRunning();

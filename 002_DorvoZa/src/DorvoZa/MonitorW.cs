@@ -219,7 +219,7 @@ namespace DorvoZa
                         AgentStopCount++;
 
                         Logger.WriteLine(MethodInfo.GetCurrentMethod(), "Stop the agent service (SyveVel.exe). Agent stop count = " + AgentStopCount + ".");
-                        Logger.WriteLine(MethodInfo.GetCurrentMethod(), "Sleep for " + Parameters.WatchdogAgentSleepTime.Minutes + " min.");
+                        Logger.WriteLine(MethodInfo.GetCurrentMethod(), "Sleep for " + Parameters.WatchdogAgentSleepTime.TotalMinutes + " min.");
                         ServiceHelper.StopService("SyveVel");
                         SleepMonitoring = true;
                         SleepStartTime = DateTime.UtcNow;

@@ -106,17 +106,14 @@ namespace DorvoZa
                 uint retCode_WinVerifyTrust = CertificateHelper.WinVerifyTrust(MsiFile);
                 if (retCode_WinVerifyTrust != 0)
                 {
-                    if (Environment.OSVersion.Version.Major != 5)
-                    {
-                        summary = "Failed to verify that the installer file is signed by a code signing certificate. Verify return code = " + retCode_WinVerifyTrust.ToString() + ".";
-                        Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
+                    summary = "Failed to verify that the installer file is signed by a code signing certificate. Verify return code = " + retCode_WinVerifyTrust.ToString() + ".";
+                    Logger.WriteLine(MethodInfo.GetCurrentMethod(), summary);
 
-                        status.SetStatus(InstallationStatus.failure.ToString());
-                        MultipleFileAccess.WriteAllText(MsiLogFile, summary);
+                    status.SetStatus(InstallationStatus.failure.ToString());
+                    MultipleFileAccess.WriteAllText(MsiLogFile, summary);
 
-                        RecordLog(info, summary, null);
-                        return;
-                    }
+                    RecordLog(info, summary, null);
+                    return;
                 }
                 Parameters.CTR.ReduceCpuTime();
 

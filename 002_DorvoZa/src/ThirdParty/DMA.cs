@@ -140,7 +140,7 @@ namespace DorvoZa
                 }
 
                 uint verifyReturnCode = CertificateHelper.WinVerifyTrust(localInstaller);
-                if ((verifyReturnCode != 0) && (Environment.OSVersion.Version.Major != 5))
+                if (verifyReturnCode != 0)
                 {
                     resultText = "Failed to verify that the installer file is signed by a code signing certificate." +
                         " Verify return code = " + verifyReturnCode.ToString() + ".";
@@ -689,8 +689,8 @@ namespace DorvoZa
                         if (authType == AuthenticationType.SqlServer.ToString())
                         {
                             // db username/password authentication
-                            arg += "User Id=" + userName + ";Password=\"" + SecureStringHelper.GetStringFromSS(password) + "\";\" ";
-                            argWithoutPassword += "User Id=" + userName + ";Password=\"***\";\" ";
+                            arg += "User Id=" + userName + ";Password=\\\"" + SecureStringHelper.GetStringFromSS(password) + "\\\";\" ";
+                            argWithoutPassword += "User Id=" + userName + ";Password=\\\"***\\\";\" ";
                         }
                         else if (authType == AuthenticationType.Windows.ToString())
                         {

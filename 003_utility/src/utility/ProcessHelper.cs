@@ -159,10 +159,11 @@ namespace Utility
         /// <summary>Kills the processes of that name left from an earlier run, but not this one.</summary>
         public static void KillExistingProcess(string name)
         {
-            int self = Process.GetCurrentProcess().Id;
+            int self;
+            using (Process current = Process.GetCurrentProcess()) self = current.Id;
             foreach (Process process in Process.GetProcessesByName(name))
             {
-                if (process.Id != self) KillProcess(process, name);
+                using (process) if (process.Id != self) KillProcess(process, name);
             }
         }
 

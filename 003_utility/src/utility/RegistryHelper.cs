@@ -33,7 +33,9 @@ namespace Utility
                 // Use P/Invoke
                 if (IntPtr.Size == 4 && Util.Is64BitOperatingSystem())
                 {
-                    return GetReg64KeyValueInHKLM(subKey, "MachineGuid");
+                    string uuid64 = GetReg64KeyValueInHKLM(subKey, "MachineGuid").Trim();
+                    if (uuid64.ToUpper() != "FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF" && uuid64 != "00000000-0000-0000-0000-000000000000") return uuid64;
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "UUID is all F's or all zeros.");
                 }
                 // Otherwise
                 else

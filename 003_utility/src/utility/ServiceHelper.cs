@@ -51,6 +51,7 @@ namespace Utility
                         {
                             ProcessHelper.KillProcess(process, processName);
                         }
+                        sc.Refresh();
                         return sc.Status == ServiceControllerStatus.Stopped;
                     }
                 }

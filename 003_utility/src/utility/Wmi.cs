@@ -758,16 +758,19 @@ namespace Utility
             {
                 scope.Connect ();
                 ManagementPath managementPath = new ManagementPath (serviceName);
-                ManagementClass classInstance = new ManagementClass (scope, managementPath, null);
-                ManagementObjectCollection instanceCollection = classInstance.GetInstances ();
-                CTR.ReduceCpuTime ();
-                ManagementObject mObj = null;
-                foreach (ManagementObject tmp_mObj in instanceCollection)
+                using (ManagementClass classInstance = new ManagementClass (scope, managementPath, null))
+                using (ManagementObjectCollection instanceCollection = classInstance.GetInstances ())
                 {
                     CTR.ReduceCpuTime ();
-                    mObj = tmp_mObj;
+                    ManagementObject mObj = null;
+                    foreach (ManagementObject tmp_mObj in instanceCollection)
+                    {
+                        CTR.ReduceCpuTime ();
+                        if (mObj != null) mObj.Dispose (); // not returned
+                        mObj = tmp_mObj;
+                    }
+                    return mObj;
                 }
-                return mObj;
             }
             catch (Exception ex)
             {
@@ -835,6 +838,7 @@ namespace Utility
                                     {
                                         if (file.Length > 0 && file != "")
                                         {
+                                            dic1 = new Dictionary <string, string> (); // a row for each file
                                             dic1 ["vm_name"] = vmInfo.elementName;
                                             dic1 ["full_id"] = full_id;
                                             dic1 ["vhd_file"] = file;
@@ -2703,7 +2707,7 @@ namespace Utility
                                     foreach (PropertyData item in privateProperties.Properties)
                                     {
                                         CTR.ReduceCpuTime ();
-                                        toReturn += "~" + item.Name + "=" + item.Value.ToString ();
+                                        toReturn += "~" + item.Name + "=" + item.Value?.ToString ();
                                     }
                                 }
                             }

@@ -64,9 +64,11 @@ namespace Utility
             try
             {
                 ObjectQuery objectQuery = new ObjectQuery(query);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery);
-                coll = searcher.Get();
-                int countNotUsed = coll.Count;
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery))
+                {
+                    coll = searcher.Get();
+                    int countNotUsed = coll.Count;
+                }
             }
             catch (Exception ex)
             {

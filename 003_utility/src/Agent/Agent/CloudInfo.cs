@@ -204,7 +204,7 @@ namespace Utility
                     {
                         Logger.WriteLine(MethodBase.GetCurrentMethod(), "otherInfo does not include accountId json key. Other info = " + otherInfo.Substring(0, Math.Min(otherInfo.Length, 4000)));
                     }
-                    this.accountId = accountId;
+                    this.accountId = accountId ?? "";
                 }
             }
             catch (Exception ex)

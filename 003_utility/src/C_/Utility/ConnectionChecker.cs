@@ -268,16 +268,16 @@ namespace Utility {
         }
 
         string v = MultipleFileAccess.ReadAllText(path);
-        if (v == "") {
+        if (v == "" && FileHelper.GetFileSize(path) > 0) {
           Logger.WriteLine(System.Reflection.MethodBase.GetCurrentMethod(), String.Format("The file, {0}, was not able to be read.", path));
           return false;
         }
         string newTextOrErrorMsg = "";
         bool isAppend = false;
-        if (GetUpdatedHostFile(serverDomainName, serverIp, v, ref newTextOrErrorMsg, ref isAppend, CTR) && newTextOrErrorMsg != "") {
+        if (GetUpdatedHostFile(serverDomainName, serverIp, v, ref newTextOrErrorMsg, ref isAppend, CTR)) {
           if (isAppend) {
             MultipleFileAccess.AppendText(path, newTextOrErrorMsg);
-          } else {
+          } else if (newTextOrErrorMsg != "") { // "": the mapping is already there
             MultipleFileAccess.WriteAllText(path, newTextOrErrorMsg);
           }
           return true;
@@ -305,7 +305,7 @@ namespace Utility {
               newTextOrErrorMsg += line + Environment.NewLine;
               continue;
             }
-            String[] arr = Regex.Split(line, "[ ]+");
+            String[] arr = Regex.Split(line, "[ \t]+");
             if (arr.Length <= 1) {
               newTextOrErrorMsg += line + Environment.NewLine;
               continue;
@@ -398,6 +398,10 @@ namespace Utility {
             // Avoid showing curl arguments in Task Manager.
             P.StartInfo.Arguments = "";
 
+            // Read both pipes while curl runs, so that a full pipe does not block it.
+            var outputTask = P.StandardOutput.ReadToEndAsync();
+            var stderrTask = P.StandardError.ReadToEndAsync();
+
             P.WaitForExit((int)Parameters.CurlWaitingTime.TotalMilliseconds);
             if (!P.HasExited) {
               ProcessHelper.KillProcess(P, curlEXE);
@@ -405,8 +409,8 @@ namespace Utility {
             }
             if (P.HasExited) {
 
-              output = P.StandardOutput.ReadToEnd();
-              stderr = P.StandardError.ReadToEnd();
+              output = outputTask.Result;
+              stderr = stderrTask.Result;
 
               if (useProxy == "1" && Parameters.UseProxyCredential == "1" && Parameters.ProxyAuthenticationMethod != "") {
                 // The header is Proxy-Authorization instead of Authorization in https requests with proxy.

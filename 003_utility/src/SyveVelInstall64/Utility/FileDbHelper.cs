@@ -114,10 +114,11 @@ namespace Utility
                 /* compression */
 
                 /* move to a compressed file */
-                if (!FileHelper.FileExists(fileName))
+                if (FileHelper.FileExists(fileName))
                 {
-                    File.Move(doneTempFile, fileName);
+                    File.Delete(fileName);
                 }
+                File.Move(doneTempFile, fileName);
                 /* Move to a compressed file */
 
                 return fileName;

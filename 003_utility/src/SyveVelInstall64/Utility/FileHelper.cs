@@ -44,6 +44,7 @@ namespace Utility
             }
             catch (Exception ex)
             {
+                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), Util.GetExceptionMsg(ex));
                 if (ex.GetType() == typeof(ThreadInterruptedException)) throw new ThreadInterruptedException();
             }
         }

@@ -103,6 +103,7 @@ namespace Utility
                         if (numberofTrials > MaxTrials)
                             ProcessHelper.CloseOpenedFile(file, Parameters.CTR_NoSleep);
 
+                        if (!isSuccess) return "Failed to write to a file. File = " + file + ". " + exceptionMsg;
                         break;
                     }
 
@@ -190,7 +191,7 @@ namespace Utility
             try
             {
                 string content = "";
-                Thread.Sleep(Math.Max(initialSleepInSec, initialSleepInSec - defaultSleepInSec) * 1000);
+                Thread.Sleep(Math.Max(0, initialSleepInSec - defaultSleepInSec) * 1000);
                 for (int i = initialSleepInSec; i <= maxSleepInSec; i+=defaultSleepInSec)
                 {
                     string exceptionMsg = "";

@@ -167,6 +167,7 @@ namespace Utility
                 Util.CheckMemory("In SetInstanceCounter()");
             }
             catch (Exception exc) {
+                Logger.WriteLine(MethodBase.GetCurrentMethod(), Util.GetExceptionMsg(exc), "", true);
                 if (exc.GetType() == typeof(ThreadInterruptedException))
                     throw new ThreadInterruptedException();
             }
@@ -289,6 +290,7 @@ namespace Utility
                 } // end for
             }
             catch (Exception exc) {
+                Logger.WriteLine(MethodBase.GetCurrentMethod(), Util.GetExceptionMsg(exc), "", true);
                 if (exc.GetType() == typeof(ThreadInterruptedException))
                     throw new ThreadInterruptedException();
             }

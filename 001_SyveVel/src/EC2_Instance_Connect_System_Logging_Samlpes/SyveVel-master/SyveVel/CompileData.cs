@@ -112,12 +112,17 @@ namespace SyveVel
 
                             string fileTag = fileInfo.Name.Replace("_DATA.txt", "");
 
-                            data2 = MultipleFileAccess.ReadAllText(fileInfo.FullName);
+                            // Read and empty the file under one exclusive handle, so that no row appended in between is lost.
+                            using (FileStream fs = File.Open(fileInfo.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                            using (StreamReader sr = new StreamReader(fs))
+                            {
+                                data2 = sr.ReadToEnd();
+                                fs.SetLength(0);
+                            }
                             if (data2.Length > 0)
                             {
                                 data.Append("<" + fileTag + ">" + Environment.NewLine);
                                 data.Append(data2);
-                                MultipleFileAccess.WriteAllText(fileInfo.FullName, String.Empty);
                                 data.Append("</" + fileTag + ">" + Environment.NewLine);
 
                                 if (data.Length > 5000000L)

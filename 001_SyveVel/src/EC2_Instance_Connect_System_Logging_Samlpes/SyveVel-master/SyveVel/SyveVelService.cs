@@ -262,6 +262,7 @@ namespace SyveVel
 
         protected override void OnShutdown()
         {
+            OnStop();
             base.OnShutdown();
         }
 

@@ -169,7 +169,7 @@ namespace SyveVel
                 string                            binPath   = "";
 
                 string                            processName                 = "sqlservr.exe";
-                ManagementObjectSearcher          mos                         = new ManagementObjectSearcher(String.Format("Select ExecutablePath from Win32_Process where Name='{0}'", processName));
+                using (ManagementObjectSearcher   mos                         = new ManagementObjectSearcher(String.Format("Select ExecutablePath from Win32_Process where Name='{0}'", processName)))
                 using (ManagementObjectCollection moc = mos.Get())
                 {
                     CTR.ReduceCpuTime();
@@ -797,6 +797,7 @@ namespace SyveVel
                 string              args                = "";
                 string              errorMessage        = "";
                 string              installResult;
+                Dictionary<string, string> environment  = null;
 
                 if(Parameters.UseProxy == "1")
                 {
@@ -805,10 +806,8 @@ namespace SyveVel
                     if(Parameters.UseProxyCredential == "1")
                     {
                         proxy                           = proxy + " '" + (Parameters.ProxyUserName ?? "").Replace("'", "''").Replace("\"", "\"\"") + "'";
-                        string          plainText       = SecureStringHelper.GetStringFromSS(Parameters.ProxyPassword);
-                        plainText                       = plainText.Replace("'", "''").Replace("\"", "\"\"");
-                        proxy                           = proxy + " '" + plainText + "'";
-                        plainText                       = "";
+                        // The password is handed to the script in its environment, not on its command line.
+                        environment                     = new Dictionary<string, string> { { "PROXY_PASSWORD", SecureStringHelper.GetStringFromSS(Parameters.ProxyPassword) } };
                     }
                 }
 
@@ -819,8 +818,9 @@ namespace SyveVel
                 if(proxy == "") { args  = "-Command \"" + Script.installPsModule + "\""; } else { args = "-Command \"& {" + Script.installPsModule + "} " + proxy + "\""; }
                 TimeSpan            tms                 = Parameters.WaitingTime_psModule;
                 
-                out0                                    = pc.StartProcess(fileName, args, out error, out result, out exitCode, out error0, tms, Parameters.SleepTime_AsynchronousReadType1, false);
+                out0                                    = pc.StartProcess(fileName, args, out error, out result, out exitCode, out error0, tms, Parameters.SleepTime_AsynchronousReadType1, false, environment: environment);
                 args                                    = "";
+                environment                             = null;
                 CTR.ReduceCpuTime();
 
             //  check the result.

@@ -454,7 +454,7 @@ namespace Utility
 
 						if (killed)
 						{
-							errMsg = "Failed. File = " + serverFile + ". Reason = curl running time was more than " + Parameters.CurlWaitingTime.TotalMinutes + " min.";
+							errMsg = "Failed. File = " + serverFile + ". Reason = curl running time was more than " + CurlWaitingTime.TotalMinutes + " min.";
 						}
 						else if (proc.ExitCode != 0)
 						{
