@@ -79,7 +79,7 @@ namespace Tests
             {
                 Call(job, "GetNetshInfoFromCmd");
                 Call(job, "ParseNetshOutput", CTR);
-                object allInfo = job.GetType().GetField("AllInfo1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(job);
+                object allInfo = job.GetType().GetField("urlGroupInfo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(job);
                 Call(job, "RecordHttpSys", "URL_GROUP_DATA", allInfo, now, now.AddHours(-12), CTR);
             });
 

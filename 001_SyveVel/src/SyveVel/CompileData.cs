@@ -89,7 +89,7 @@ namespace SyveVel
                 CTR.ReduceCpuTime();
 
                 StringBuilder data = new StringBuilder();
-                string data2 = "";
+                string fileData = "";
                 DirectoryInfo dirInfo = new DirectoryInfo(LocalStorage.GetScratchFolder());
                 foreach (FileInfo fileInfo in dirInfo.GetFiles())
                 {
@@ -116,13 +116,13 @@ namespace SyveVel
                             using (FileStream fs = File.Open(fileInfo.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                             using (StreamReader sr = new StreamReader(fs))
                             {
-                                data2 = sr.ReadToEnd();
+                                fileData = sr.ReadToEnd();
                                 fs.SetLength(0);
                             }
-                            if (data2.Length > 0)
+                            if (fileData.Length > 0)
                             {
                                 data.Append("<" + fileTag + ">" + Environment.NewLine);
-                                data.Append(data2);
+                                data.Append(fileData);
                                 data.Append("</" + fileTag + ">" + Environment.NewLine);
 
                                 if (data.Length > 5000000L)

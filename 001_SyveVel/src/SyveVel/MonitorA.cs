@@ -147,9 +147,9 @@ namespace SyveVel
                     }
 
                     // Disk space for installed folder and root folder with exceptions.
-                    List<string> sfipNotToCount = new List<string>();
-                    sfipNotToCount.Add(Path.GetFileName(LocalStorage.GetThirdPartyFolder()));
-                    double diskSpaceMB = FileHelper.GetDiskSpace(LocalStorage.GetInstallFolder(), "*.*", Parameters.CTR_Type2, sfipNotToCount, SearchOption.AllDirectories, true) / 1024d / 1024d;
+                    List<string> excludedFolderNames = new List<string>();
+                    excludedFolderNames.Add(Path.GetFileName(LocalStorage.GetThirdPartyFolder()));
+                    double diskSpaceMB = FileHelper.GetDiskSpace(LocalStorage.GetInstallFolder(), "*.*", Parameters.CTR_Type2, excludedFolderNames, SearchOption.AllDirectories, true) / 1024d / 1024d;
                     diskSpaceMB += FileHelper.GetDiskSpace(LocalStorage.GetRootFolder(), "*.*", Parameters.CTR_Type2, null, SearchOption.AllDirectories, true) / 1024d / 1024d;
 
                     CTR.ReduceCpuTime();

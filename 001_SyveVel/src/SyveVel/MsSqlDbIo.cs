@@ -336,7 +336,7 @@ namespace SyveVel
 
                 string serverInstConnectionStr = Util.GetServerInstanceConnectionStr(sqlInstanceName, clusterName);
 
-                string arg = "-S " + serverInstConnectionStr + " -Q " + '"' + @Script.msSqlDbIo + '"';
+                string arg = "-S " + serverInstConnectionStr + " -Q " + '"' + Script.msSqlDbIo + '"';
 
                 TimeSpan waitingTime = Parameters.CurlWaitingTime;
 

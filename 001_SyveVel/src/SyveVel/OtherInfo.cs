@@ -24,8 +24,7 @@ namespace SyveVel
         private bool enableAsynchronousRead_dns;
         private List<string> netshOutput = new List<string>();
         private List<string> dnsOutput = new List<string>();
-        Dictionary<int, Dictionary<string, string>> AllInfo1 = new Dictionary<int, Dictionary<string, string>>();
-        Dictionary<int, Dictionary<string, string>> AllInfo2 = new Dictionary<int, Dictionary<string, string>>();
+        Dictionary<int, Dictionary<string, string>> urlGroupInfo = new Dictionary<int, Dictionary<string, string>>();
 
         public OtherInfo()
             : base(MethodBase.GetCurrentMethod().DeclaringType.Name)
@@ -303,7 +302,7 @@ namespace SyveVel
                         ParseNetshOutput(Parameters.CTR);
                         Util.CheckMemory("After ParseNetshOutput()");
 
-                        RecordHttpSys(nextTag, AllInfo1, currTimestamp, httpSysPrevTime, Parameters.CTR);
+                        RecordHttpSys(nextTag, urlGroupInfo, currTimestamp, httpSysPrevTime, Parameters.CTR);
                         Util.CheckMemory("After RecordHttpSys()");
 
                         if (isFirstRun)
@@ -546,7 +545,7 @@ namespace SyveVel
         {
             try
             {
-                AllInfo1.Clear();
+                urlGroupInfo.Clear();
                 if (netshOutput.Count == 0)
                     return;
 
@@ -591,7 +590,7 @@ namespace SyveVel
                                 CTR.ReduceCpuTime();
                                 Dictionary<string, string> tempData = new Dictionary<string, string>();
                                 tempData.Add("data", serverSessionID + "|" + version + "|" + urlGroupId + "|" + requestQueueName + "|" + url);
-                                AllInfo1.Add(num++, tempData);
+                                urlGroupInfo.Add(num++, tempData);
                             }
 
                             urlGroupId = "";
@@ -861,7 +860,7 @@ namespace SyveVel
                     foreach (NetworkInterface networkInterface in networkInterfaces)
                     {
                         CTR.ReduceCpuTime();
-                        Thread.Sleep(1000);
+                        Thread.Sleep(Parameters.DefaultSleepTime);
                         Dictionary<string, string> info = new Dictionary<string, string>();
 
                         info["name"] = networkInterface.Name;
