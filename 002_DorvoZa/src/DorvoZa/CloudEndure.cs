@@ -87,7 +87,7 @@ namespace DorvoZa
                 }
                 Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), "Cmd = " + LocalStorage.GetCloudEndureAgentFile() + " " + secureOption);
 
-                string slack = "";
+                string message = "";
                 if (region == "" || !isKeyId || !isSecretAccessKey)
                 {
                     string s2 = "Command-line option does not include";
@@ -95,11 +95,11 @@ namespace DorvoZa
                     if (!isKeyId) s2 += " --aws-access-key-id,";
                     if (!isSecretAccessKey) s2 += " --aws-secret-access-key,";
                     s2 = s2.TrimEnd(',') + ".";
-                    slack = "Failed to install " + productName + "." + Environment.NewLine;
-                    slack += "Detail: " + s2;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to install " + productName + "." + Environment.NewLine;
+                    message += "Detail: " + s2;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -130,11 +130,11 @@ namespace DorvoZa
                 Parameters.CTR.ReduceCpuTime();
                 if (!isDownloaded)
                 {
-                    slack = "Failed to download the installer file." + Environment.NewLine;
-                    slack += "Download link: " + url;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to download the installer file." + Environment.NewLine;
+                    message += "Download link: " + url;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -149,28 +149,28 @@ namespace DorvoZa
                 string arg = option;
                 if (!option.ToLower().Contains("--no-prompt")) arg = arg + " --no-prompt";
                 TimeSpan waitingTime = Parameters.WaitingTime_InstallCloudEndureAgent;
-                string stdout = ps.StartProcess(cmd, arg, out string stderr, out bool canStop, out int exitCode, out string error, waitingTime,
+                string stdout = ps.StartProcess(cmd, arg, out string startError, out bool finishedInTime, out int exitCode, out string stderr, waitingTime,
                     Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.normal, null, "y" + Environment.NewLine, null);
                 Parameters.CTR.ReduceCpuTime();
-                if (stderr != "")
+                if (startError != "")
                 {
-                    slack = "Failed to install " + productName + "." + Environment.NewLine;
-                    slack += "Detail: " + stderr;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to install " + productName + "." + Environment.NewLine;
+                    message += "Detail: " + startError;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
-                if (!canStop)
+                if (!finishedInTime)
                 {
-                    slack = "Failed to install " + productName + "." + Environment.NewLine;
-                    slack += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
-                    if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                    if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to install " + productName + "." + Environment.NewLine;
+                    message += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
+                    if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                    if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -182,7 +182,7 @@ namespace DorvoZa
 
                 // In some cases, the installer output gives a new download URL for the installer file.
                 string findStr = "You can download the appropriate installer from:";
-                arrOption = System.Text.RegularExpressions.Regex.Split(stdout + Environment.NewLine + error, findStr);
+                arrOption = System.Text.RegularExpressions.Regex.Split(stdout + Environment.NewLine + stderr, findStr);
                 Parameters.CTR.ReduceCpuTime();
                 if (arrOption.Length >= 2)
                 {
@@ -196,11 +196,11 @@ namespace DorvoZa
                     Parameters.CTR.ReduceCpuTime();
                     if (!isDownloadedAgain)
                     {
-                        slack = "Failed to download the installer file with new download URL." + Environment.NewLine;
-                        slack += "Download link: " + newUrl;
-                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                        message = "Failed to download the installer file with new download URL." + Environment.NewLine;
+                        message += "Download link: " + newUrl;
+                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                         MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                        newData["data"] = slack;
+                        newData["data"] = message;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
                     }
@@ -209,28 +209,28 @@ namespace DorvoZa
                     Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), s + ".");
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), s);
 
-                    stdout = ps.StartProcess(cmd, arg, out stderr, out canStop, out exitCode, out error, waitingTime, 
+                    stdout = ps.StartProcess(cmd, arg, out startError, out finishedInTime, out exitCode, out stderr, waitingTime, 
                         Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.normal, null, "y" + Environment.NewLine, null);
                     Parameters.CTR.ReduceCpuTime();
-                    if (stderr != "")
+                    if (startError != "")
                     {
-                        slack = "Failed to install " + productName + " with new download URL." + Environment.NewLine;
-                        slack += "Detail: " + stderr;
-                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                        message = "Failed to install " + productName + " with new download URL." + Environment.NewLine;
+                        message += "Detail: " + startError;
+                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                         MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                        newData["data"] = slack;
+                        newData["data"] = message;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
                     }
-                    if (!canStop)
+                    if (!finishedInTime)
                     {
-                        slack = "Failed to install " + productName + " with new download URL." + Environment.NewLine;
-                        slack += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
-                        if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                        if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                        message = "Failed to install " + productName + " with new download URL." + Environment.NewLine;
+                        message += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
+                        if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                        if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                        Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                         MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                        newData["data"] = slack;
+                        newData["data"] = message;
                         FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                         return;
                     }
@@ -238,12 +238,12 @@ namespace DorvoZa
 
                 if (exitCode != 0)
                 {
-                    slack = "Failed to install " + productName + ". Exit code = " + exitCode.ToString() + ".";
-                    if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                    if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to install " + productName + ". Exit code = " + exitCode.ToString() + ".";
+                    if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                    if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -251,31 +251,31 @@ namespace DorvoZa
 
                 if (!stdout.Contains("Agent was successfully installed"))
                 {
-                    slack = "Failed to install " + productName + ". The string, \"Agent was successfully installed\", does not exist in the output.";
-                    if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                    if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to install " + productName + ". The string, \"Agent was successfully installed\", does not exist in the output.";
+                    if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                    if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
 
-                slack = productName + " installation was successful.";
-                if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                message = productName + " installation was successful.";
+                if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_success.ToString().Replace("_", " "));
-                newData["data"] = slack;
+                newData["data"] = message;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
             }
             catch (Exception ex)
             {
-                string slack = "Failed to install " + productName + "." + Environment.NewLine;
-                slack += "Detail: " + Util.GetExceptionMsg(ex);
-                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                string message = "Failed to install " + productName + "." + Environment.NewLine;
+                message += "Detail: " + Util.GetExceptionMsg(ex);
+                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Install_failure.ToString().Replace("_", " "));
-                newData["data"] = slack;
+                newData["data"] = message;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
 
                 if (ex.GetType() == typeof(ThreadInterruptedException)) throw new ThreadInterruptedException();
@@ -302,24 +302,24 @@ namespace DorvoZa
                     distDir = LocalStorage.GetCloudEndureDistFolder_32Bit();
                 }
 
-                string slack = "";
+                string message = "";
                 if (distDir == "")
                 {
-                    slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
-                    slack += "Detail: Agent dist directory does not exist.";
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to uninstall " + productName + "." + Environment.NewLine;
+                    message += "Detail: Agent dist directory does not exist.";
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
                 if (!FileHelper.CopyDirectory(distDir, LocalStorage.GetCloudEndureCopiedDistFolder(), true, Parameters.CTR))
                 {
-                    slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
-                    slack += "Detail: Copying Agent dist directory failed.";
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to uninstall " + productName + "." + Environment.NewLine;
+                    message += "Detail: Copying Agent dist directory failed.";
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -332,28 +332,28 @@ namespace DorvoZa
                 string cmd = LocalStorage.GetCloudEndureUninstallFile();
                 string arg = "--remove";
                 TimeSpan waitingTime = Parameters.WaitingTime_InstallCloudEndureAgent;
-                string stdout = ps.StartProcess(cmd, arg, out string stderr, out bool canStop, out int exitCode, out string error, waitingTime, 
+                string stdout = ps.StartProcess(cmd, arg, out string startError, out bool finishedInTime, out int exitCode, out string stderr, waitingTime, 
                     Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.normal, null, null, null);
                 Parameters.CTR.ReduceCpuTime();
-                if (stderr != "")
+                if (startError != "")
                 {
-                    slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
-                    slack += "Detail: " + stderr;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to uninstall " + productName + "." + Environment.NewLine;
+                    message += "Detail: " + startError;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
-                if (!canStop)
+                if (!finishedInTime)
                 {
-                    slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
-                    slack += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
-                    if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                    if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to uninstall " + productName + "." + Environment.NewLine;
+                    message += "Detail: The running time of " + Path.GetFileName(cmd) + " was more than " + waitingTime.TotalMinutes.ToString() + " min.";
+                    if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                    if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
@@ -361,31 +361,31 @@ namespace DorvoZa
                 Parameters.CTR.ReduceCpuTime();
                 if (exitCode != 0)
                 {
-                    slack = "Failed to uninstall " + productName + ". Exit code = " + exitCode.ToString() + ".";
-                    if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                    if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                    message = "Failed to uninstall " + productName + ". Exit code = " + exitCode.ToString() + ".";
+                    if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                    if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                    Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                     MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                    newData["data"] = slack;
+                    newData["data"] = message;
                     FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
                     return;
                 }
 
-                slack = productName + " uninstallation was successful.";
-                if (stdout != "") slack += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
-                if (error != "") slack += Environment.NewLine + "Error: " + Environment.NewLine + error;
-                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                message = productName + " uninstallation was successful.";
+                if (stdout != "") message += Environment.NewLine + "Output: " + Environment.NewLine + stdout;
+                if (stderr != "") message += Environment.NewLine + "Error: " + Environment.NewLine + stderr;
+                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_success.ToString().Replace("_", " "));
-                newData["data"] = slack;
+                newData["data"] = message;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
             }
             catch (Exception ex)
             {
-                string slack = "Failed to uninstall " + productName + "." + Environment.NewLine;
-                slack += "Detail: " + Util.GetExceptionMsg(ex);
-                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), slack);
+                string message = "Failed to uninstall " + productName + "." + Environment.NewLine;
+                message += "Detail: " + Util.GetExceptionMsg(ex);
+                Logger.WriteLine(System.Reflection.MethodInfo.GetCurrentMethod(), message);
                 MultipleFileAccess.WriteAllText(LocalStorage.GetCloudEndureInstallationStatusFile(), InstallationStatus.Uninstall_failure.ToString().Replace("_", " "));
-                newData["data"] = slack;
+                newData["data"] = message;
                 FileDbHelper.Record("", newData, commonTag, DateTime.UtcNow, null, Parameters.CTR);
 
                 if (ex.GetType() == typeof(ThreadInterruptedException)) throw new ThreadInterruptedException();

@@ -1470,13 +1470,13 @@ namespace DorvoZa
         {
             try
             {
-                string downloadWatchdogCmdFile = LocalStorage.GetRestartServiceFile();
+                string restartServiceFile = LocalStorage.GetRestartServiceFile();
 
                 string fileName = "cmd.exe";
                 using (Process p = new Process())
                 {
                     p.StartInfo.FileName = fileName;
-                    p.StartInfo.Arguments = "/C start \"\" " + "\"" + downloadWatchdogCmdFile + "\" " + "DorvoZa";
+                    p.StartInfo.Arguments = "/C start \"\" " + "\"" + restartServiceFile + "\" " + "DorvoZa";
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.Verb = "runas";
@@ -1926,10 +1926,10 @@ namespace DorvoZa
                 Logger.WriteLine(MethodBase.GetCurrentMethod(),
                     "Registering this Garnerix Agent to the server.", "", true);
 
-                bool isGovServer = false;
+                bool isNewRegistration = false;
 
                 // New system key
-                string newSK = Curl.RegisterAgent("", Parameters.GetRegisterURL(serverDomainName), 3, "Garnerix Agent", ref isGovServer, CTR);
+                string newSK = Curl.RegisterAgent("", Parameters.GetRegisterURL(serverDomainName), (int)Parameters.InitialTask.REGISTER, "Garnerix Agent", ref isNewRegistration, CTR);
                 if (newSK == "")
                 {
                     Logger.WriteLine(MethodBase.GetCurrentMethod(),

@@ -169,11 +169,11 @@ namespace DorvoZa
                 string errorMsg = "";
                 bool isFinished;
                 int exitCode = -2;
-                string processTimeoutError;
+                string errorOutput;
 
                 TimeSpan totalWaitingTime = Parameters.WaitingTime_InstallCloudEndureAgent;
                 installProcessStdout = tmpProcessHelper.StartProcess(tmpExecutable, tmpArguments,
-                    out errorMsg, out isFinished, out exitCode, out processTimeoutError, totalWaitingTime,
+                    out errorMsg, out isFinished, out exitCode, out errorOutput, totalWaitingTime,
                     Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.StandardError);
 
                 installLogFileContents = MultipleFileAccess.ReadAllText(LocalStorage.GetDmaInstallLogFile());
@@ -722,7 +722,7 @@ namespace DorvoZa
                         ProcessHelper tmpProcessHelper = new ProcessHelper();
                         bool isFinished;
                         int exitCode = -2;
-                        string processTimeoutError;
+                        string errorOutput;
 
                         TimeSpan totalWaitingTime = Parameters.WaitingTime_InstallAsrConfigServer;
                         if (authType == AuthenticationType.Windows.ToString())
@@ -734,7 +734,7 @@ namespace DorvoZa
                         else
                         {
                             result = tmpProcessHelper.StartProcess(executablePath, arg,
-                                out output, out isFinished, out exitCode, out processTimeoutError, totalWaitingTime,
+                                out output, out isFinished, out exitCode, out errorOutput, totalWaitingTime,
                                 Parameters.SleepTime_AsynchronousReadType1, false, ReadLineAsyncType.StandardError, workingDirectory);
                         }
                         arg = "";

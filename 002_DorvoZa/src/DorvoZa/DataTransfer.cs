@@ -68,8 +68,8 @@ namespace DorvoZa
             {
                 DirectoryInfo dataFoder = new DirectoryInfo(LocalStorage.GetDataFolder());
 
+                int numOfFailedUploads = 0;
                 int numOfFilesDeleted = 0;
-                int errorCode = 0;
 
                 System.Random random = new Random(Guid.NewGuid().GetHashCode());
                 int oldSleepTime = this.sleepTime;
@@ -90,7 +90,7 @@ namespace DorvoZa
                     }
                         FileType fileType = GetFileType(fileInfo.Name);
 
-                        if (fileType == FileType.Unknown || (Parameters.CmdEnabled[8] && fileType == FileType.WindowsLog) || (Parameters.CmdEnabled[9] && fileType == FileType.WindowsData))
+                        if (fileType == FileType.Unknown || (Parameters.CmdEnabled[(int)AllCommand.STOP_SENDING_LOG] && fileType == FileType.WindowsLog) || (Parameters.CmdEnabled[(int)AllCommand.STOP_SENDING_DATA] && fileType == FileType.WindowsData))
                         {
                             FileHelper.DeleteFile(fileInfo.FullName);
                             continue;
@@ -103,13 +103,13 @@ namespace DorvoZa
                         }
                         else
                         {
-                            numOfFilesDeleted++;
+                            numOfFailedUploads++;
                         }
 
-                        if (numOfFilesDeleted > 10000)
+                        if (numOfFailedUploads > 10000)
                         {
                             FileHelper.DeleteFile(fileInfo.FullName);
-                            errorCode++;
+                            numOfFilesDeleted++;
                         }
 
                         if (uploaded)
@@ -134,9 +134,9 @@ namespace DorvoZa
                     Thread.Sleep(this.sleepTime * 1000);
                     
                 }
-                if (errorCode > 0)
+                if (numOfFilesDeleted > 0)
                 {
-                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Files were deleted due to too many files. Num of files deleted = " + errorCode + ".");
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Files were deleted due to too many files. Num of files deleted = " + numOfFilesDeleted + ".");
                 }
             }
             catch (Exception ex)
@@ -156,9 +156,9 @@ namespace DorvoZa
                 int splitIndex = fileName.IndexOf('_');
                 if (splitIndex >= 0)
                 {
-                    string fileExtension = fileName.Substring(0, splitIndex);
+                    string filePrefix = fileName.Substring(0, splitIndex);
                     FileType fileType;
-                    if (Parameters.FileTypeDic.TryGetValue(fileExtension, out fileType))
+                    if (Parameters.FileTypeDic.TryGetValue(filePrefix, out fileType))
                     {
                         return fileType;
                     }

@@ -111,7 +111,7 @@ namespace DorvoZa
                 registerInfo.uuid = Util.GetUuid(CTR);
                 registerInfo.platform = OsType.Windows.ToString().ToUpper();
 
-                registerInfo.dataType = Parameters.IsAgentlessDC ? 2 : 1;
+                registerInfo.dataType = Parameters.IsAgentlessDC ? (int)DataType.agentlessDC : (int)DataType.agent;
                 Logger.WriteLine(null, "Here is host info.");
                 Logger.WriteLine(null, "Version      = " + Parameters.Version);
                 Logger.WriteLine(null, "Product type = " + Parameters.ProdType);
@@ -143,8 +143,8 @@ namespace DorvoZa
                 CTR.ReduceCpuTime();
 
                 // register Agent
-                bool resetSystemKey = false;
-                string newSystemKey = Curl.RegisterAgent("", Parameters.RegisterURL, maxAttempts, "Garnerix Agent", ref resetSystemKey, CTR);
+                bool isNewRegistration = false;
+                string newSystemKey = Curl.RegisterAgent("", Parameters.RegisterURL, maxAttempts, "Garnerix Agent", ref isNewRegistration, CTR);
 
                 // change system key
                 if (newSystemKey != "" && Parameters.SystemKey != newSystemKey)

@@ -80,8 +80,6 @@ namespace DorvoZa
                 Logger.WriteLine(MethodInfo.GetCurrentMethod(), Util.GetExceptionMsg(x));
             }
 
-            int sleepInterval;
-
             while (true)
             {
                 try
@@ -104,9 +102,7 @@ namespace DorvoZa
                         previousTime = now;
                     }
 
-                    sleepInterval = Parameters.DefaultSleepTime;
-
-                    Thread.Sleep(sleepInterval);
+                    Thread.Sleep(Parameters.DefaultSleepTime);
                 }
                 catch (Exception x)
                 {

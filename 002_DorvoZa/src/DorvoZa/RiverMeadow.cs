@@ -128,10 +128,10 @@ namespace DorvoZa
                 string error = "";
                 bool exited;
                 int exitCode = -2;
-                string UserName;
+                string errorOutput;
                 TimeSpan maxWaitTime = Parameters.WaitingTime_InstallCloudEndureAgent;
 
-                procOut = new ProcessHelper().StartProcess(fileName, arguments, out error, out exited, out exitCode, out UserName, maxWaitTime, Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.Type1, null, null, null);
+                procOut = new ProcessHelper().StartProcess(fileName, arguments, out error, out exited, out exitCode, out errorOutput, maxWaitTime, Parameters.SleepTime_AsynchronousReadType1, true, ReadLineAsyncType.Type1, null, null, null);
                 string msiLog = MultipleFileAccess.ReadAllText(MsiLogFile);
                 if (error != "")
                 {
