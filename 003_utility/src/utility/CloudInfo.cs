@@ -148,36 +148,36 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/latest";
-                string authToken = Curl.GetMetadata(headerUrl + "/meta-data/instance-id");
+                string metadataUrl = "http://" + Parameters.CloudMetadataAddress + "/latest";
+                string instanceId = Curl.GetMetadata(metadataUrl + "/meta-data/instance-id");
                 string curlToken = "";
                 // Since AWS will use V2 by default, we need to verify if the instance required V1.
-                if (authToken == "")
+                if (instanceId == "")
                 {
-                    string token = Curl.GetMetadata("-X PUT \"" + headerUrl + "/api/token\" -H \"X-aws-ec2-metadata-token-ttl-seconds: 600\"");
+                    string token = Curl.GetMetadata("-X PUT \"" + metadataUrl + "/api/token\" -H \"X-aws-ec2-metadata-token-ttl-seconds: 600\"");
                     if (token == "")
                     {
                         return;
                     }
                     curlToken = "-H \"X-aws-ec2-metadata-token: " + token + "\" ";
-                    authToken = Curl.GetMetadata(curlToken + headerUrl + "/meta-data/instance-id");
-                    if (authToken == "")
+                    instanceId = Curl.GetMetadata(curlToken + metadataUrl + "/meta-data/instance-id");
+                    if (instanceId == "")
                     {
                         return;
                     }
                 }
 
-                if (authToken.Length > 500)
+                if (instanceId.Length > 500)
                 {
-                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + authToken);
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + instanceId);
                     return;
                 }
                 vendor = "AWS";
-                cloudInstanceId = authToken;
-                instanceType = Curl.GetMetadata(curlToken + headerUrl + "/meta-data/instance-type");
-                publicIp = Curl.GetMetadata(curlToken + headerUrl + "/meta-data/public-ipv4");
-                zone = Curl.GetMetadata(curlToken + headerUrl + "/meta-data/placement/availability-zone");
-                otherInfo = Curl.GetMetadata(curlToken + headerUrl + "/dynamic/instance-identity/document");
+                cloudInstanceId = instanceId;
+                instanceType = Curl.GetMetadata(curlToken + metadataUrl + "/meta-data/instance-type");
+                publicIp = Curl.GetMetadata(curlToken + metadataUrl + "/meta-data/public-ipv4");
+                zone = Curl.GetMetadata(curlToken + metadataUrl + "/meta-data/placement/availability-zone");
+                otherInfo = Curl.GetMetadata(curlToken + metadataUrl + "/dynamic/instance-identity/document");
 
                 // Get accountId from other info.
                 bool jsonIsVerified = false;
@@ -221,30 +221,30 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/computeMetadata/v1";
+                string metadataUrl = "http://" + Parameters.CloudMetadataAddress + "/computeMetadata/v1";
                 string header = "-H \"Metadata-Flavor: Google\"";
                 string recursive = "?alt=text " + header;
-                string authToken = Curl.GetMetadata(headerUrl + "/instance/id" + recursive);
-                if (authToken == "")
+                string instanceId = Curl.GetMetadata(metadataUrl + "/instance/id" + recursive);
+                if (instanceId == "")
                 {
                     return;
                 }
 
-                if (authToken.Length > 500)
+                if (instanceId.Length > 500)
                 {
-                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + authToken);
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + instanceId);
                     return;
                 }
                 vendor = "GCP";
-                cloudInstanceId = authToken;
-                string[] machineType = Regex.Split(Curl.GetMetadata(headerUrl + "/instance/machine-type" + recursive), "/");
+                cloudInstanceId = instanceId;
+                string[] machineType = Regex.Split(Curl.GetMetadata(metadataUrl + "/instance/machine-type" + recursive), "/");
                 instanceType = machineType[machineType.Length - 1];
                 CTR.ReduceCpuTime();
-                publicIp = Curl.GetMetadata(headerUrl + "/instance/network-interfaces/0/access-configs/0/external-ip" + recursive);
-                string[] zone = Regex.Split(Curl.GetMetadata(headerUrl + "/instance/zone" + recursive), "/");
+                publicIp = Curl.GetMetadata(metadataUrl + "/instance/network-interfaces/0/access-configs/0/external-ip" + recursive);
+                string[] zone = Regex.Split(Curl.GetMetadata(metadataUrl + "/instance/zone" + recursive), "/");
                 this.zone = zone[zone.Length - 1];
-                otherInfo = Curl.GetMetadata(headerUrl + "/instance/?recursive=true " + header);
-                accountId = Curl.GetMetadata(headerUrl + "/project/numeric-project-id" + recursive);
+                otherInfo = Curl.GetMetadata(metadataUrl + "/instance/?recursive=true " + header);
+                accountId = Curl.GetMetadata(metadataUrl + "/project/numeric-project-id" + recursive);
             }
             catch (Exception ex)
             {
@@ -260,27 +260,27 @@ namespace Utility
         {
             try
             {
-                string headerUrl = "http://" + Parameters.CloudMetadataAddress + "/metadata/instance";
+                string metadataUrl = "http://" + Parameters.CloudMetadataAddress + "/metadata/instance";
                 string recursive = "?api-version=2017-12-01&format=text -H Metadata:true";
                 string recursiveOtherInfo = "?api-version=2017-12-01&format=json -H Metadata:true";
-                string authToken = Curl.GetMetadata(headerUrl + "/compute/vmId" + recursive);
-                if (authToken == "")
+                string instanceId = Curl.GetMetadata(metadataUrl + "/compute/vmId" + recursive);
+                if (instanceId == "")
                 {
                     return;
                 }
 
-                if (authToken.Length > 500)
+                if (instanceId.Length > 500)
                 {
-                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + authToken);
+                    Logger.WriteLine(MethodBase.GetCurrentMethod(), "Too long cloud instance id = " + instanceId);
                     return;
                 }
                 vendor = "AZURE";
-                cloudInstanceId = authToken;
-                instanceType = Curl.GetMetadata(headerUrl + "/compute/vmSize" + recursive);
-                publicIp = Curl.GetMetadata(headerUrl + "/network/interface/0/ipv4/ipAddress/0/publicIpAddress" + recursive);
-                zone = Curl.GetMetadata(headerUrl + "/compute/location" + recursive);
-                otherInfo = Curl.GetMetadata(headerUrl + recursiveOtherInfo);
-                accountId = Curl.GetMetadata(headerUrl + "/compute/subscriptionId" + recursive);
+                cloudInstanceId = instanceId;
+                instanceType = Curl.GetMetadata(metadataUrl + "/compute/vmSize" + recursive);
+                publicIp = Curl.GetMetadata(metadataUrl + "/network/interface/0/ipv4/ipAddress/0/publicIpAddress" + recursive);
+                zone = Curl.GetMetadata(metadataUrl + "/compute/location" + recursive);
+                otherInfo = Curl.GetMetadata(metadataUrl + recursiveOtherInfo);
+                accountId = Curl.GetMetadata(metadataUrl + "/compute/subscriptionId" + recursive);
             }
             catch (Exception ex)
             {

@@ -267,14 +267,14 @@ namespace Utility {
           }
         }
 
-        string v = MultipleFileAccess.ReadAllText(path);
-        if (v == "" && FileHelper.GetFileSize(path) > 0) {
+        string hostsText = MultipleFileAccess.ReadAllText(path);
+        if (hostsText == "" && FileHelper.GetFileSize(path) > 0) {
           Logger.WriteLine(System.Reflection.MethodBase.GetCurrentMethod(), String.Format("The file, {0}, was not able to be read.", path));
           return false;
         }
         string newTextOrErrorMsg = "";
         bool isAppend = false;
-        if (GetUpdatedHostFile(serverDomainName, serverIp, v, ref newTextOrErrorMsg, ref isAppend, CTR)) {
+        if (GetUpdatedHostFile(serverDomainName, serverIp, hostsText, ref newTextOrErrorMsg, ref isAppend, CTR)) {
           if (isAppend) {
             MultipleFileAccess.AppendText(path, newTextOrErrorMsg);
           } else if (newTextOrErrorMsg != "") { // "": the mapping is already there
@@ -311,17 +311,17 @@ namespace Utility {
               continue;
             }
 
-            int ips = 0;
+            int ipIndex = 0;
             if (arr[0].Length == 0) {
-              ips = 1;
+              ipIndex = 1;
 
               if (arr.Length <= 2) {
                 newTextOrErrorMsg += line + Environment.NewLine;
                 continue;
               }
             }
-            String ip = arr[ips];
-            String dnsName = arr[ips + 1];
+            String ip = arr[ipIndex];
+            String dnsName = arr[ipIndex + 1];
             if (ip.Length > 0 && ip[0] == '#') {
               newTextOrErrorMsg += line + Environment.NewLine;
               continue;

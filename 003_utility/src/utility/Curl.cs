@@ -655,7 +655,7 @@ namespace Utility
 
 					if (attemptCount != maxAttempt)
 					{
-						Thread.Sleep(60000);
+						Thread.Sleep(Parameters.SleepTime1m);
 					}
 				}
 			}
@@ -702,7 +702,7 @@ namespace Utility
 								return standardOutput;
 							}
 						}
-						Thread.Sleep(1000);
+						Thread.Sleep(Parameters.DefaultSleepTime);
 					}
 				}
 			}

@@ -1211,7 +1211,7 @@ namespace Utility
                                             + ". " + Util.GetExceptionMsg(ex), "", true);
                             return 0.0F;
                         }
-                        Thread.Sleep(10000);
+                        Thread.Sleep(Parameters.SleepTime10s);
                     }
                     return pc.NextValue() / System.Environment.ProcessorCount;
                 }
@@ -1259,7 +1259,7 @@ namespace Utility
                                         + ". " + Util.GetExceptionMsg(ex), "", true);
                         return 0.0F;
                     }
-                    Thread.Sleep(10000);
+                    Thread.Sleep(Parameters.SleepTime10s);
                 }
                 return pc.NextValue();
             }

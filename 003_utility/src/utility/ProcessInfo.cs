@@ -2,7 +2,7 @@ namespace Utility
 {
     public class ProcessInfo
     {
-        public uint ParentProcessId = new uint { };
+        public uint ParentProcessId = 0;
     	public string Name = "" ;
     	public string ppid = "-1" ;
     	public string CommandLine = "" ;

@@ -1470,8 +1470,8 @@ namespace Utility
                 //
                 try
                 {
-                    Microsoft.VisualBasic.Devices.ComputerInfo com1 = new ComputerInfo ();
-                    return (ulong) com1.TotalPhysicalMemory;
+                    Microsoft.VisualBasic.Devices.ComputerInfo computerInfo = new ComputerInfo ();
+                    return computerInfo.TotalPhysicalMemory;
                 }
                 catch (Exception ex)
                 {
@@ -2189,7 +2189,7 @@ namespace Utility
         {
             try
             {
-                int tmpCount1 = ((ManagementObjectCollection) serviceObjC).Count;
+                int countNotUsed = ((ManagementObjectCollection) serviceObjC).Count;
             }
             catch (Exception e)
             {
